@@ -256,7 +256,7 @@ namespace SDMXReturnValidationService
 
         public bool HasElement()
         {
-            return lstInstancelogDetails.Count > 0;
+            return !_pendingReturns.IsEmpty;
         }
 
         /// <summary>

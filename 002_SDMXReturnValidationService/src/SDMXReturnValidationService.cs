@@ -1,7 +1,6 @@
 using CommonClass;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
-using SDMXElementValidator;
 using Serilog;
 using System;
 using System.Collections.Concurrent;
@@ -16,12 +15,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Xml.Linq;
-using WebiDEAL.FilePrepration.ValidationService;
 using WebiDEAL.Models;
-using WebiDEAL.Processor;
 using static WebiDEAL.Models.ClsSdmxGenModel;
-using static WebiDEAL.Models.FileGeneration.ModelClsFileGeneration;
-using WebiDEAL.Models.Aggregation;
 
 namespace SDMXReturnValidationService;
 /// <summary>
@@ -119,8 +114,8 @@ public class SDMXReturnValidationService : BackgroundService
         _logger.Information("StopAsync(): Stopping generation service. TaskId = {Id}");
 
         // Stop and dispose of the timer
-        _generationTimer?.Stop();
-        _generationTimer?.Dispose();
+        generationTimer?.Stop();
+        generationTimer?.Dispose();
 
         return base.StopAsync(cancellationToken);
     }

@@ -8,7 +8,6 @@ using Validator.Data;
 using Validator.Evaluator;
 using Validator.ValidationWriter;
 using WebiDEAL.Models;
-using WebiService.Controllers;
 
 namespace Validator
 {
@@ -913,7 +912,7 @@ namespace Validator
                 {
                     // The return value is used only for logging; failures are collected through
                     // failedValidation.
-                    if (!evaluator.EvaluateFormula(formula))
+                    if (!evaluator.EvaluateFormula(formula, false))
                     {
                         logger.Warning("Dependent formula FAILED: {Formula} ({Type})", formula.EXP, formula.formulaType);
                     }
@@ -931,7 +930,7 @@ namespace Validator
 
                 foreach (var formula in independentEvalFormulas)
                 {
-                    if (!evaluator.EvaluateFormula(formula))
+                    if (!evaluator.EvaluateFormula(formula, false))
                     {
                         logger.Warning("Normal Independent FAILED: {Formula}", formula.EXP);
                     }

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using NCalc;
 using Serilog;
-using WelmeTro.Models;
+using WebiDEAL.Models;
 using Validator.Data;
 
 namespace Validator.Evaluator

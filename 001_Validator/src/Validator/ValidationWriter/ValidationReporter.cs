@@ -8,7 +8,7 @@ using CommonClass;
 using Microsoft.Extensions.Configuration;
 using Serilog;
 using Validator.Data;
-using WelmeTro.Models;
+using WebiDEAL.Models;
 
 namespace Validator.ValidationWriter
 {
@@ -1084,7 +1084,7 @@ a { color: #1923a3; cursor: pointer; text-decoration: underline; }
                     // used.
                     if (returnCodeInt >= 5000 && returnCodeInt < 7000)
                     {
-                        var clsNonXBRLReturn = new WelmeTro.Models.ClsNonXBRLReturn(_config);
+                        var clsNonXBRLReturn = new WebiDEAL.Models.ClsNonXBRLReturn(_config);
                         string? fileVersion = clsNonXBRLReturn.SelectVersionFromReportingDate(returnCodeInt, reportDate);
                         if (!string.IsNullOrWhiteSpace(fileVersion))
                         {
@@ -1128,7 +1128,7 @@ a { color: #1923a3; cursor: pointer; text-decoration: underline; }
             // The element id is matched against Id.ToString() exactly. The full return list is
             // rebuilt on every call, which is why sheet names and table mappings are cached per
             // report section.
-            return new WelmeTro.Models.ClsSdmxGenModel(_config).GetReturns()
+            return new WebiDEAL.Models.ClsSdmxGenModel(_config).GetReturns()
                 .Where(r => r.Elements.Any(e => e.Id.ToString() == elementId))
                 .Select(r => r.Id.ToString())
                 .Distinct()
@@ -1166,7 +1166,7 @@ a { color: #1923a3; cursor: pointer; text-decoration: underline; }
                 // a version.
                 if (int.TryParse(returnCode, out int returnCodeInt) && returnCodeInt >= 5000 && returnCodeInt < 7000)
                 {
-                    var clsNonXBRLReturn = new WelmeTro.Models.ClsNonXBRLReturn(_config);
+                    var clsNonXBRLReturn = new WebiDEAL.Models.ClsNonXBRLReturn(_config);
                     string? fileVersion = clsNonXBRLReturn.SelectVersionFromReportingDate(returnCodeInt, rdate);
                     if (!string.IsNullOrWhiteSpace(fileVersion))
                     {

@@ -1,0 +1,112 @@
+using System.Data;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.Configuration;
+using Npgsql;
+
+namespace CommonClass
+{
+    /// <summary>
+    /// Runs the SQL that callers build on the database of a provider id. Each provider id names a
+    /// connection string under ConnectionStrings; an id without one uses DBConnProviderID's.
+    /// Column names come back upper-cased, as the callers read them.
+    /// </summary>
+    public class ClsSqlQuerys
+    {
+        private static readonly Regex AnonymousBlock = new(@"^\s*BEGIN\b.*\bEND\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private readonly IConfiguration _config;
+
+        public ClsSqlQuerys(IConfiguration configuration)
+        {
+            _config = configuration;
+        }
+
+        public NpgsqlConnection OpenConnection(int providerId)
+        {
+            string? connectionString = _config.GetConnectionString(providerId.ToString())
+                ?? _config.GetConnectionString(_config["DBConnProviderID"] ?? string.Empty);
+            if (string.IsNullOrWhiteSpace(connectionString))
+            {
+                throw new InvalidOperationException($"No connection string for provider id {providerId} nor for DBConnProviderID.");
+            }
+            var connection = new NpgsqlConnection(connectionString);
+            connection.Open();
+            return connection;
+        }
+
+        public DataSet FunPubStaReturnDataSet(int providerId, string sql)
+        {
+            using var connection = OpenConnection(providerId);
+            var dataSet = new DataSet();
+            dataSet.Tables.Add(Query(connection, sql));
+            return dataSet;
+        }
+
+        /// <summary>
+        /// One table per query, in the order given, over one connection.
+        /// </summary>
+        public List<DataTable> FunPubStaReturnDataSetBulk(int providerId, List<string> sqls)
+        {
+            using var connection = OpenConnection(providerId);
+            return sqls.Select(sql => Query(connection, sql)).ToList();
+        }
+
+        /// <summary>
+        /// Runs a statement and returns the first column of the first row. An Oracle anonymous
+        /// block (BEGIN …; END;) runs as a PostgreSQL DO block. Failures throw.
+        /// </summary>
+        public object? FunPubStaReturnExecuteScalar(int providerId, string sql)
+        {
+            using var connection = OpenConnection(providerId);
+            using var command = new NpgsqlCommand(ToPostgres(sql), connection);
+            return command.ExecuteScalar();
+        }
+
+        /// <summary>
+        /// Runs a parameterised query on the database of the provider id.
+        /// </summary>
+        public DataTable SelectWithParameters(int providerId, string sql, params (string Name, object? Value)[] parameters)
+        {
+            using var connection = OpenConnection(providerId);
+            return Query(connection, sql, parameters);
+        }
+
+        /// <summary>
+        /// Runs a parameterised statement on the database of the provider id; returns the first
+        /// column of the first row.
+        /// </summary>
+        public object? ExecuteWithParameters(int providerId, string sql, params (string Name, object? Value)[] parameters)
+        {
+            using var connection = OpenConnection(providerId);
+            using var command = Command(connection, sql, parameters);
+            return command.ExecuteScalar();
+        }
+
+        private static NpgsqlCommand Command(NpgsqlConnection connection, string sql, (string Name, object? Value)[] parameters)
+        {
+            var command = new NpgsqlCommand(sql, connection);
+            foreach (var (name, value) in parameters)
+            {
+                command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            }
+            return command;
+        }
+
+        private static DataTable Query(NpgsqlConnection connection, string sql, params (string Name, object? Value)[] parameters)
+        {
+            using var command = Command(connection, sql, parameters);
+            using var reader = command.ExecuteReader();
+            var table = new DataTable();
+            table.Load(reader);
+            foreach (DataColumn column in table.Columns)
+            {
+                column.ColumnName = column.ColumnName.ToUpperInvariant();
+            }
+            return table;
+        }
+
+        private static string ToPostgres(string sql)
+        {
+            return AnonymousBlock.IsMatch(sql) ? "DO $$ " + sql.Trim() + " $$" : sql;
+        }
+    }
+}
