@@ -78,7 +78,7 @@ public class FormulaCalculation
 
             // Build the SQL
             string updateStatement;
-            if (!string.IsNullOrWhiteSpace(lineItemKey))
+            if (lineItemKey != null)
             {
                 // Typed dimension - need typed-dim predicates in WHERE
                 var typeDimValues = TypeDimKey.Split(lineItemKey);

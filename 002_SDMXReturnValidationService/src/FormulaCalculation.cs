@@ -595,7 +595,7 @@ namespace SDMXReturnValidationService
                     var dimId = match.Value;
                     if (dimValueLookup.TryGetValue(dimId, out var decVal))
                     {
-                        return decVal.ToString("0.0", CultureInfo.InvariantCulture);
+                        return decVal.ToString("0.0###############", CultureInfo.InvariantCulture);
                     }
 
                     // A dim missing from the lookup is silently substituted as 0.

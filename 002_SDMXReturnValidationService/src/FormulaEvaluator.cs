@@ -461,8 +461,7 @@ namespace SDMXReturnValidationService
                     bool found = GetVariableValueForLineItem(variable, lineItem, out var value);
                     string formattedValue = FormatNumericLiteral(value);
                     variableResolutions.Add((variable, formattedValue, found));
-                    // Word boundaries stop DMI001 from matching inside DMI0010. Substituted values
-                    // keep only one decimal place.
+                    // Word boundaries stop DMI001 from matching inside DMI0010.
                     resolvedExp = Regex.Replace(
                         resolvedExp,
                         @"\b" + Regex.Escape(variable) + @"\b",
@@ -512,8 +511,7 @@ namespace SDMXReturnValidationService
                 double value = GetVariableValue(variable);
                 expression.Parameters[variable] = value;
                 // Only the parameters feed the evaluation here. The rewritten text is used for
-                // logging and the recorded error, so its one-decimal rounding does not affect the
-                // result.
+                // logging and the recorded error.
                 resolvedExp = Regex.Replace(resolvedExp, @"\b" + Regex.Escape(variable) + @"\b", FormatNumericLiteral(value), RegexOptions.IgnoreCase);
             }
 
@@ -822,9 +820,9 @@ namespace SDMXReturnValidationService
 
         private static string FormatNumericLiteral(double value)
         {
-            // Invariant culture keeps '.' as the decimal point so NCalc can parse the text. One
-            // decimal place means 1234.56 becomes "1234.6" and 0.04 becomes "0.0".
-            return value.ToString("0.0", CultureInfo.InvariantCulture);
+            // Invariant culture keeps '.' as the decimal point so NCalc can parse the text. The
+            // digits are kept: 1234.56 stays "1234.56" and 4 becomes "4.0".
+            return value.ToString("0.0###############", CultureInfo.InvariantCulture);
         }
 
         private void AddValidationError(Formula formula, string resolvedExp, string lineItem, string? dependentErrorType = null)

@@ -393,8 +393,8 @@ public class SDMXReturnValidationService : BackgroundService
 
                 _logger.Information($"SDMX Return Validation started for ReturnId={instanceLog.FormId} ReportingDate={instanceLog.ReportingDate}");
 
-                // Clear previous validation results for each validation to ensure fresh state
-                _failedValidations.Clear();
+                // A fresh list per return: returns validated side by side must not share results
+                List<ValidationResult> _failedValidations = new List<ValidationResult>();
 
                 var routingResolver = new ElementRoutingResolver(dimensionMap, _config, _logger, hcProviderId);
 

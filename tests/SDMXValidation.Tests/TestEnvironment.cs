@@ -29,7 +29,7 @@ namespace SDMXValidation.Tests
         {
             var values = new Dictionary<string, string?>
             {
-                ["RepositoryPath"] = Repository,
+                ["RepositoryPath"] = Repository + Path.DirectorySeparatorChar,
                 ["XmlDataBasePath"] = "XmlDataBase",
                 ["RenderPath"] = "Render",
                 ["InstancePath"] = "Instance",

@@ -96,10 +96,17 @@ namespace CommonClass
             using var command = Command(connection, sql, parameters);
             using var reader = command.ExecuteReader();
             var table = new DataTable();
-            table.Load(reader);
-            foreach (DataColumn column in table.Columns)
+            for (int i = 0; i < reader.FieldCount; i++)
             {
-                column.ColumnName = column.ColumnName.ToUpperInvariant();
+                // Oracle hands a DATE back as DateTime; Npgsql reads a PostgreSQL date as DateOnly.
+                var type = reader.GetFieldType(i);
+                table.Columns.Add(reader.GetName(i).ToUpperInvariant(), type == typeof(DateOnly) ? typeof(DateTime) : type);
+            }
+            var values = new object[reader.FieldCount];
+            while (reader.Read())
+            {
+                reader.GetValues(values);
+                table.Rows.Add(values.Select(v => v is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : v).ToArray());
             }
             return table;
         }
