@@ -393,8 +393,8 @@ namespace SDMXReturnValidationService
                 string formula = WebUtility.HtmlEncode(r.Formula ?? "");
                 string csv = r.VariableListCsv ?? "";
 
-                string detailDivId = $"detail_{rowIndex}";
-                string detailRowId = $"detailRow_{rowIndex}";
+                string detailDivId = $"detail_{r.ErrorType}_{rowIndex}";
+                string detailRowId = $"detailRow_{r.ErrorType}_{rowIndex}";
 
                 outfs.Write("<tr>");
                 outfs.Write("<td>" + message + "</td>");
@@ -403,7 +403,7 @@ namespace SDMXReturnValidationService
                 {
                     // The index passed here must match detailRowId, because toggleDetail builds
                     // 'detailRow_' + idx to find the hidden row.
-                    outfs.Write($"<td><a href='javascript:void(0)' onclick='toggleDetail(\"{rowIndex}\")'>{formula}</a></td>");
+                    outfs.Write($"<td><a href='javascript:void(0)' onclick='toggleDetail(\"{r.ErrorType}_{rowIndex}\")'>{formula}</a></td>");
                     outfs.WriteLine("<td>" + resolvedExpr + "</td></tr>");
 
                     outfs.WriteLine("<tr id='" + detailRowId + "' style='display:none;'>");

@@ -53,7 +53,8 @@ namespace SDMXValidation.Tests
             Run(env, """
                 [{"EXP":"DMI3=DMI1+DMI2","formulaType":"CALCULATION"},
                  {"EXP":"DMI3==DMI1+DMI2","formulaType":"EVALUATION","errorType":"E","errorCode":"C1","variableList":["DMI3"]},
-                 {"EXP":"DMI1<DMI2","formulaType":"EVALUATION","errorType":"E","errorCode":"C2","variableList":["DMI1","DMI2"]}]
+                 {"EXP":"DMI1<DMI2","formulaType":"EVALUATION","errorType":"E","errorCode":"C2","variableList":["DMI1","DMI2"]},
+                 {"EXP":"DMI2>DMI1","formulaType":"EVALUATION","errorType":"W","errorCode":"C3","variableList":["DMI2"]}]
                 """);
 
             // 10.25 + 5.5 keeps its second decimal, and only the March row is written.
@@ -72,6 +73,8 @@ namespace SDMXValidation.Tests
             Assert.Contains("10.25&lt;5.5", html);
             Assert.Contains("<tr><td>DMI1</td><td>RBR_DESC_T1</td><td>CODE = R010</td><td>C01</td><td>Loans</td></tr>", html);
             Assert.DoesNotContain("DMI3==", html);
+            // The error and the warning table each open their own detail rows.
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(html, "id='detailRow_[^']*'").Select(m => m.Value).Distinct().Count());
         }
 
         [Fact]

@@ -26,7 +26,8 @@ namespace SDMXValidation.Tests
             Rules(701, dependent: new[]
             {
                 Formula("DMI3 = DMI1 + DMI2", "CALCULATION", "E", "C1", "DMI1", "DMI2", "DMI3"),
-                Formula("DMI3 <= 100", "EVALUATION", "E", "E001", "DMI3")
+                Formula("DMI3 <= 100", "EVALUATION", "E", "E001", "DMI3"),
+                Formula("DMI2 > DMI1", "EVALUATION", "W", "W001", "DMI2")
             }, errors: "{\"E001\": \"Total loans must not exceed 100\"}");
             // Master data and the row description that the report shows beside DMI3.
             TestEnvironment.Exec("INSERT INTO RBR_TBL_INFO VALUES (1, 'RBR_DESC_LOANS'); INSERT INTO EBR_MASTER_TABLE VALUES ('DMI3', '0030_Total', '701', 1, NULL); " +
@@ -43,6 +44,8 @@ namespace SDMXValidation.Tests
             Assert.Contains("Total loans must not exceed 100", html);
             Assert.Contains("115 &lt;= 100", html);
             Assert.Contains("<tr><td>DMI3</td><td>RBR_DESC_LOANS</td><td>LINE_CODE = 0030</td><td>Total</td><td>Total loans</td></tr>", html);
+            // The error and the warning table each open their own detail block.
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(html, "<div id='detail_[^']*'").Select(m => m.Value).Distinct().Count());
             Assert.Equal(3, LogColumn("I1", "STATUS"));
             Assert.Equal(name, LogColumn("I1", "SDMX_ERROR_FILE_PATH"));
             Assert.Equal("Validation Errors", LogColumn("I1", "COMMENTS"));

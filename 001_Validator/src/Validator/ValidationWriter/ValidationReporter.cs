@@ -388,7 +388,7 @@ namespace Validator.ValidationWriter
                 var resolvedExpr = Enc(result.ResolvedExpression);
                 var errorMsg = Enc(result.ErrorMessage);
                 var dimIdCsv = result.VariableListCsv ?? string.Empty;
-                var detailContainerId = $"detail_{rowIndex}";
+                var detailContainerId = $"detail_{result.ErrorType}_{rowIndex}";
                 outfs.Write("<tr>");
                 outfs.Write($"<td>{errorMsg}</td>");
                 if (!string.IsNullOrWhiteSpace(dimIdCsv))
