@@ -403,7 +403,7 @@ namespace SDMXReturnValidationService
                         {
                             // Invariant culture keeps "." as the decimal separator, so NCalc
                             // parses the literal whatever the thread culture.
-                            return decVal.ToString("0.0", CultureInfo.InvariantCulture);
+                            return decVal.ToString("0.0###############", CultureInfo.InvariantCulture);
                         }
                         logger.Warning("[CALC][EVAL][Agg][PerLine] DMID {DMID} not found in LineItem={LineItem} lookup. Using 0.0", dimId, lineItem);
                         return "0.0";
@@ -476,15 +476,15 @@ namespace SDMXReturnValidationService
             // Only the single-argument form FUNC(DMIn) is replaced. Any other aggregate call is
             // left for NCalc, and the remaining bare DMI references are substituted afterwards.
             expr = Regex.Replace(expr, @"SUM\s*\(\s*(DMI\d+)\s*\)",
-                m => GetValueForDimAndLineItem(m.Groups[1].Value).ToString("0.0", CultureInfo.InvariantCulture),
+                m => GetValueForDimAndLineItem(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture),
                 RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"MIN\s*\(\s*(DMI\d+)\s*\)",
-                m => GetValueForDimAndLineItem(m.Groups[1].Value).ToString("0.0", CultureInfo.InvariantCulture),
+                m => GetValueForDimAndLineItem(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture),
                 RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"MAX\s*\(\s*(DMI\d+)\s*\)",
-                m => GetValueForDimAndLineItem(m.Groups[1].Value).ToString("0.0", CultureInfo.InvariantCulture),
+                m => GetValueForDimAndLineItem(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture),
                 RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"COUNT\s*\(\s*(DMI\d+)\s*\)",
@@ -492,7 +492,7 @@ namespace SDMXReturnValidationService
                 RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"AVG\s*\(\s*(DMI\d+)\s*\)",
-                m => GetValueForDimAndLineItem(m.Groups[1].Value).ToString("0.0", CultureInfo.InvariantCulture),
+                m => GetValueForDimAndLineItem(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture),
                 RegexOptions.IgnoreCase);
 
             return expr;
@@ -651,7 +651,7 @@ namespace SDMXReturnValidationService
             expr = Regex.Replace(expr, @"SUM\s*\(\s*(DMI\d+)\s*\)",
                 match => GetValuesForDim(match.Groups[1].Value)
                     .Sum(d => d.value)
-                    .ToString("0.0", CultureInfo.InvariantCulture),
+                    .ToString("0.0###############", CultureInfo.InvariantCulture),
                 RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"MIN\s*\(\s*(DMI\d+)\s*\)",
@@ -659,7 +659,7 @@ namespace SDMXReturnValidationService
                 {
                     var values = GetValuesForDim(match.Groups[1].Value).ToList();
                     return (values.Any() ? values.Min(d => d.value) : 0m)
-                        .ToString("0.0", CultureInfo.InvariantCulture);
+                        .ToString("0.0###############", CultureInfo.InvariantCulture);
                 },
                 RegexOptions.IgnoreCase);
 
@@ -668,7 +668,7 @@ namespace SDMXReturnValidationService
                 {
                     var values = GetValuesForDim(match.Groups[1].Value).ToList();
                     return (values.Any() ? values.Max(d => d.value) : 0m)
-                        .ToString("0.0", CultureInfo.InvariantCulture);
+                        .ToString("0.0###############", CultureInfo.InvariantCulture);
                 },
                 RegexOptions.IgnoreCase);
 
@@ -685,7 +685,7 @@ namespace SDMXReturnValidationService
                 {
                     var values = GetValuesForDim(match.Groups[1].Value).ToList();
                     return (values.Any() ? values.Average(d => d.value) : 0m)
-                        .ToString("0.0", CultureInfo.InvariantCulture);
+                        .ToString("0.0###############", CultureInfo.InvariantCulture);
                 },
                 RegexOptions.IgnoreCase);
 

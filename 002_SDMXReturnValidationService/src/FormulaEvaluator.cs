@@ -370,13 +370,13 @@ namespace SDMXReturnValidationService
             }
 
             expr = Regex.Replace(expr, @"SUM\s*\(\s*(DMI\d+)\s*\)",
-                m => Get(m.Groups[1].Value).ToString("0.0", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
+                m => Get(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"MIN\s*\(\s*(DMI\d+)\s*\)",
-                m => Get(m.Groups[1].Value).ToString("0.0", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
+                m => Get(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"MAX\s*\(\s*(DMI\d+)\s*\)",
-                m => Get(m.Groups[1].Value).ToString("0.0", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
+                m => Get(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
 
             // Per line item, COUNT is 1.0 when the value is non-zero and 0.0 otherwise. SUM, MIN,
             // MAX and AVG all reduce to the line's own value. For example, 12.34 becomes "12.3"
@@ -385,7 +385,7 @@ namespace SDMXReturnValidationService
                 m => (Get(m.Groups[1].Value) != 0m ? 1m : 0m).ToString("0.0", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"AVG\s*\(\s*(DMI\d+)\s*\)",
-                m => Get(m.Groups[1].Value).ToString("0.0", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
+                m => Get(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
 
             return expr;
         }
@@ -400,19 +400,19 @@ namespace SDMXReturnValidationService
             expr = Regex.Replace(expr, @"SUM\s*\(\s*(DMI\d+)\s*\)", m =>
             {
                  var values = GetAllForDim(m.Groups[1].Value);
-                 return values.Sum(v => v.Value).ToString("0.0", CultureInfo.InvariantCulture);
+                 return values.Sum(v => v.Value).ToString("0.0###############", CultureInfo.InvariantCulture);
             }, RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"MIN\s*\(\s*(DMI\d+)\s*\)", m =>
             {
                  var values = GetAllForDim(m.Groups[1].Value).ToList();
-                 return (values.Any() ? values.Min(v => v.Value) : 0).ToString("0.0", CultureInfo.InvariantCulture);
+                 return (values.Any() ? values.Min(v => v.Value) : 0).ToString("0.0###############", CultureInfo.InvariantCulture);
             }, RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"MAX\s*\(\s*(DMI\d+)\s*\)", m =>
             {
                  var values = GetAllForDim(m.Groups[1].Value).ToList();
-                 return (values.Any() ? values.Max(v => v.Value) : 0).ToString("0.0", CultureInfo.InvariantCulture);
+                 return (values.Any() ? values.Max(v => v.Value) : 0).ToString("0.0###############", CultureInfo.InvariantCulture);
             }, RegexOptions.IgnoreCase);
 
             expr = Regex.Replace(expr, @"COUNT\s*\(\s*(DMI\d+)\s*\)", m =>
@@ -426,7 +426,7 @@ namespace SDMXReturnValidationService
             expr = Regex.Replace(expr, @"AVG\s*\(\s*(DMI\d+)\s*\)", m =>
             {
                  var values = GetAllForDim(m.Groups[1].Value).ToList();
-                 return (values.Any() ? values.Average(v => v.Value) : 0).ToString("0.0", CultureInfo.InvariantCulture);
+                 return (values.Any() ? values.Average(v => v.Value) : 0).ToString("0.0###############", CultureInfo.InvariantCulture);
             }, RegexOptions.IgnoreCase);
 
             return expr;

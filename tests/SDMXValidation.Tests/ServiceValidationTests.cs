@@ -102,18 +102,20 @@ namespace SDMXValidation.Tests
             using var env = new TestEnvironment();
             ServiceFixture.Return(3001, 101, 102);
             ServiceFixture.Instances(3001, Date, ("a1", 101), ("a2", 102));
-            Element(101, false, "DMI1=0.05");
+            Element(101, false, "DMI1=0.05", "DMI2=0");
             Element(102, true, "DMI11=0@A", "DMI11=0@B", "DMI12=0.05@A", "DMI12=2@B");
             env.Write("102/OpenFields.ndjson", "{\"TypeDimCol\":\"OTH_SPECIFY\"}\n");
 
             Run(env, """
                 [{"EXP":"DMI11=DMI12+DMI1","formulaType":"CALCULATION"},
+                 {"EXP":"DMI2=SUM(DMI12)","formulaType":"CALCULATION"},
                  {"EXP":"DMI11==DMI12+DMI1","formulaType":"EVALUATION","errorType":"E","variableList":["DMI11"]}]
                 """, ("TypeDimElements", "102"));
 
             // Per line: DMI12 of the line plus the other element's DMI1, digits kept; the per-line check passes.
             Assert.Equal("0.1", Obs(102, "DMID = 'DMI11' AND OTH_SPECIFY = 'A'"));
             Assert.Equal("2.05", Obs(102, "DMID = 'DMI11' AND OTH_SPECIFY = 'B'"));
+            Assert.Equal("2.05", Obs(101, "DMID = 'DMI2'"));
             Assert.Equal("a1:2 a2:2", ServiceFixture.Statuses());
         }
 
