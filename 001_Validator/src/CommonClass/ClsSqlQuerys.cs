@@ -20,7 +20,7 @@ namespace CommonClass
             _config = configuration;
         }
 
-        public NpgsqlConnection OpenConnection(int providerId)
+        private NpgsqlConnection OpenConnection(int providerId)
         {
             string? connectionString = _config.GetConnectionString(providerId.ToString())
                 ?? _config.GetConnectionString(_config["DBConnProviderID"] ?? string.Empty);
