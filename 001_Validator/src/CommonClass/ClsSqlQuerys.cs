@@ -35,9 +35,8 @@ namespace CommonClass
 
         public DataSet FunPubStaReturnDataSet(int providerId, string sql)
         {
-            using var connection = OpenConnection(providerId);
             var dataSet = new DataSet();
-            dataSet.Tables.Add(Query(connection, sql));
+            dataSet.Tables.Add(SelectWithParameters(providerId, sql));
             return dataSet;
         }
 
@@ -56,9 +55,7 @@ namespace CommonClass
         /// </summary>
         public object? FunPubStaReturnExecuteScalar(int providerId, string sql)
         {
-            using var connection = OpenConnection(providerId);
-            using var command = new NpgsqlCommand(ToPostgres(sql), connection);
-            return command.ExecuteScalar();
+            return ExecuteWithParameters(providerId, ToPostgres(sql));
         }
 
         /// <summary>
