@@ -409,7 +409,7 @@ public class FormulaCalculation
                 }
 
                 string targetDim = ExtractDimIdFromExpression(lhsExpression);
-                int precision = ExtractRoundPrecision(lhsExpression);
+                int precision = Math.Max(ExtractRoundPrecision(lhsExpression), ExtractRoundPrecision(rhsExpression));
 
                 logger.Information("[CALC][Normal] Target DimId={TargetDim}, ROUND precision={Precision}",
                     targetDim, precision);

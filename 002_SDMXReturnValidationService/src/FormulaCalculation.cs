@@ -524,8 +524,7 @@ namespace SDMXReturnValidationService
                     }
 
                     string targetDim = ExtractDimIdFromExpression(leftSide);
-                    // Normal flow takes precision only from the LHS, unlike the per-line flow.
-                    int precision = ExtractRoundPrecision(leftSide);
+                    int precision = Math.Max(ExtractRoundPrecision(leftSide), ExtractRoundPrecision(rightSide));
 
                     decimal resultValue = EvaluateCalculationExpression(rightSide, valueLookup, dimDbResult);
                     resultValue = Math.Round(resultValue, precision, MidpointRounding.AwayFromZero);

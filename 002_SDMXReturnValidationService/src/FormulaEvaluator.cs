@@ -132,7 +132,7 @@ namespace SDMXReturnValidationService
                 {
                     // Only the single-mode path reuses compiled expressions. The per-line and
                     // aggregate paths build a new Expression from rewritten text on every call.
-                    expression = new NCalc.Expression(formula.EXP);
+                    expression = new NCalc.Expression(formula.EXP, ExpressionOptions.DecimalAsDefault);
                     SetupEvaluateFunctions(expression);
                     _exprCache[formula.EXP] = expression;
                 }
@@ -231,7 +231,7 @@ namespace SDMXReturnValidationService
                     }
                 }
 
-                var expression = new NCalc.Expression(exp);
+                var expression = new NCalc.Expression(exp, ExpressionOptions.DecimalAsDefault);
                 SetupEvaluateFunctions(expression);
                 
                 bool passed = EvaluateExpression(expression, exp);
@@ -319,7 +319,7 @@ namespace SDMXReturnValidationService
                     }
                 }
 
-                var expression = new NCalc.Expression(resolvedExp);
+                var expression = new NCalc.Expression(resolvedExp, ExpressionOptions.DecimalAsDefault);
                 SetupEvaluateFunctions(expression);
 
                 bool passed = EvaluateExpression(expression, resolvedExp);
@@ -379,7 +379,7 @@ namespace SDMXReturnValidationService
                 m => Get(m.Groups[1].Value).ToString("0.0###############", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
 
             // Per line item, COUNT is 1.0 when the value is non-zero and 0.0 otherwise. SUM, MIN,
-            // MAX and AVG all reduce to the line's own value. For example, 12.34 becomes "12.3"
+            // MAX and AVG all reduce to the line's own value. For example, 12.34 becomes "12.34"
             // and COUNT gives "1.0".
             expr = Regex.Replace(expr, @"COUNT\s*\(\s*(DMI\d+)\s*\)",
                 m => (Get(m.Groups[1].Value) != 0m ? 1m : 0m).ToString("0.0", CultureInfo.InvariantCulture), RegexOptions.IgnoreCase);
@@ -481,7 +481,7 @@ namespace SDMXReturnValidationService
                     }
                 }
 
-                var expression = new NCalc.Expression(resolvedExp);
+                var expression = new NCalc.Expression(resolvedExp, ExpressionOptions.DecimalAsDefault);
                 SetupEvaluateFunctions(expression);
 
                 bool passed = EvaluateExpression(expression, resolvedExp);
@@ -509,7 +509,7 @@ namespace SDMXReturnValidationService
             foreach (var variable in GetFormulaVariables(formula))
             {
                 double value = GetVariableValue(variable);
-                expression.Parameters[variable] = value;
+                expression.Parameters[variable] = (decimal)value;
                 // Only the parameters feed the evaluation here. The rewritten text is used for
                 // logging and the recorded error.
                 resolvedExp = Regex.Replace(resolvedExp, @"\b" + Regex.Escape(variable) + @"\b", FormatNumericLiteral(value), RegexOptions.IgnoreCase);

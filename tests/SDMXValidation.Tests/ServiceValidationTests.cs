@@ -42,7 +42,7 @@ namespace SDMXValidation.Tests
             using var env = new TestEnvironment();
             ServiceFixture.Return(3001, 101);
             ServiceFixture.Instances(3001, Date, ("a1", 101));
-            Element(101, false, "DMI1=10.25", "DMI2=5.5", "DMI3=0");
+            Element(101, false, "DMI1=1250.4", "DMI2=349.65", "DMI3=0", "DMI4=0");
             Exec("INSERT INTO LND_FACT_EBR_E101 VALUES ('DMI3', '7', '2026-02-28', 'R010_C03', 'B1')");
             Exec("INSERT INTO RBR_TBL_INFO VALUES (1, 'RBR_DESC_T1'); UPDATE EBR_MASTER_TABLE SET RBR_TBL_ID_FK = 1;" +
                  "CREATE TABLE RBR_DESC_T1 (CODE text, DESCR text); INSERT INTO RBR_DESC_T1 VALUES ('R010', 'Loans')");
@@ -52,13 +52,16 @@ namespace SDMXValidation.Tests
 
             Run(env, """
                 [{"EXP":"DMI3=DMI1+DMI2","formulaType":"CALCULATION"},
+                 {"EXP":"DMI4=ROUND(DMI2/DMI1,4)","formulaType":"CALCULATION"},
                  {"EXP":"DMI3==DMI1+DMI2","formulaType":"EVALUATION","errorType":"E","errorCode":"C1","variableList":["DMI3"]},
                  {"EXP":"DMI1<DMI2","formulaType":"EVALUATION","errorType":"E","errorCode":"C2","variableList":["DMI1","DMI2"]},
                  {"EXP":"DMI2>DMI1","formulaType":"EVALUATION","errorType":"W","errorCode":"C3","variableList":["DMI2"]}]
                 """);
 
-            // 10.25 + 5.5 keeps its second decimal, and only the March row is written.
-            Assert.Equal("15.75", Obs(101, $"DMID = 'DMI3' AND RDATE = '{Date}'"));
+            // The sum keeps its digits and its equality rule holds exactly; the right side's ROUND
+            // gives four digits; only the March row is written.
+            Assert.Equal("0.2796", Obs(101, "DMID = 'DMI4'"));
+            Assert.Equal("1600.05", Obs(101, $"DMID = 'DMI3' AND RDATE = '{Date}'"));
             Assert.Equal("7", Obs(101, "DMID = 'DMI3' AND RDATE <> '2026-03-31'"));
             var log = ServiceFixture.ReturnLog().Split('|');
             Assert.Equal("3", log[0]);
@@ -70,7 +73,7 @@ namespace SDMXValidation.Tests
             Assert.Contains("<h2>Failed rules</h2>", html);
             Assert.Contains("<th>Message</th>", html);
             Assert.Contains("<td>Loans exceed deposits</td>", html);
-            Assert.Contains("10.25&lt;5.5", html);
+            Assert.Contains("1250.4&lt;349.65", html);
             Assert.Contains("<tr><td>DMI1</td><td>RBR_DESC_T1</td><td>CODE = R010</td><td>C01</td><td>Loans</td></tr>", html);
             Assert.DoesNotContain("DMI3==", html);
             // The error and the warning table each open their own detail rows.

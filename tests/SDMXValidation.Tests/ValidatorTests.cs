@@ -22,10 +22,14 @@ namespace SDMXValidation.Tests
             var config = _env.Config();
             Element(701, "LOANS", "",
                 "('DMI1', '60', DATE '2025-03-31')", "('DMI2', '55', DATE '2025-03-31')", "('DMI3', '0', DATE '2025-03-31')",
-                "('DMI3', '7', DATE '2024-12-31')");
+                "('DMI3', '7', DATE '2024-12-31')", "('DMI4', '1250.4', DATE '2025-03-31')", "('DMI5', '349.65', DATE '2025-03-31')",
+                "('DMI6', '0', DATE '2025-03-31')", "('DMI7', '0', DATE '2025-03-31')");
             Rules(701, dependent: new[]
             {
                 Formula("DMI3 = DMI1 + DMI2", "CALCULATION", "E", "C1", "DMI1", "DMI2", "DMI3"),
+                Formula("DMI6 = DMI4 + DMI5", "CALCULATION", "E", "C2", "DMI4", "DMI5", "DMI6"),
+                Formula("DMI7 = ROUND(DMI5 / DMI4, 4)", "CALCULATION", "E", "C3", "DMI4", "DMI5", "DMI7"),
+                Formula("DMI6 == DMI4 + DMI5", "EVALUATION", "E", "E002", "DMI4", "DMI5", "DMI6"),
                 Formula("DMI3 <= 100", "EVALUATION", "E", "E001", "DMI3"),
                 Formula("DMI2 > DMI1", "EVALUATION", "W", "W001", "DMI2")
             }, errors: "{\"E001\": \"Total loans must not exceed 100\"}");
@@ -40,7 +44,11 @@ namespace SDMXValidation.Tests
             Assert.False(passed);
             Assert.Equal("115", Obs("LOANS", "DMID = 'DMI3' AND RDATE = DATE '2025-03-31'"));
             Assert.Equal("7", Obs("LOANS", "DMID = 'DMI3' AND RDATE = DATE '2024-12-31'"));
+            // The equality over decimal data holds exactly; the right side's ROUND gives four digits.
+            Assert.Equal("1600.05", Obs("LOANS", "DMID = 'DMI6'"));
+            Assert.Equal("0.2796", Obs("LOANS", "DMID = 'DMI7'"));
             var (name, html) = Report(701);
+            Assert.Contains("Errors (E): 1", html);
             Assert.Contains("Total loans must not exceed 100", html);
             Assert.Contains("115 &lt;= 100", html);
             Assert.Contains("<tr><td>DMI3</td><td>RBR_DESC_LOANS</td><td>LINE_CODE = 0030</td><td>Total</td><td>Total loans</td></tr>", html);

@@ -69,13 +69,13 @@ namespace Validator.Evaluator
 
             if (isTypeDim && _isTypeDimEvaluator && _dataSource is ConcurrentDictionary<string, List<Dictionary<string, object>>> dimValuesGroup)
             {
-                if (!_exprCache.TryGetValue(formula.EXP, out var exprG)) { exprG = new NCalc.Expression(formula.EXP); SetupEvaluateFunctions(exprG); _exprCache[formula.EXP] = exprG; }
+                if (!_exprCache.TryGetValue(formula.EXP, out var exprG)) { exprG = new NCalc.Expression(formula.EXP, ExpressionOptions.DecimalAsDefault); SetupEvaluateFunctions(exprG); _exprCache[formula.EXP] = exprG; }
                 return EvaluateTypeDimPerLineItem(formula, exprG, dimValuesGroup);
             }
 
             if (!_exprCache.TryGetValue(formula.EXP, out var expr))
             {
-                expr = new NCalc.Expression(formula.EXP);
+                expr = new NCalc.Expression(formula.EXP, ExpressionOptions.DecimalAsDefault);
                 SetupEvaluateFunctions(expr);
                 _exprCache[formula.EXP] = expr;
             }
@@ -97,7 +97,7 @@ namespace Validator.Evaluator
                 {
                     string funcName = match.Groups[1].Value.ToUpperInvariant();
                     string dmid = match.Groups[2].Value;
-                    double aggResult = HandleTypeDimAggregate(funcName, dmid, dimValues);
+                    decimal aggResult = (decimal)HandleTypeDimAggregate(funcName, dmid, dimValues);
                     resolvedExp = resolvedExp.Replace(match.Value, aggResult.ToString(CultureInfo.InvariantCulture));
                     substitutions[match.Value] = aggResult.ToString(CultureInfo.InvariantCulture);
                     logger.Debug("Precomputed {Func}({Dmid}) = {Result}", funcName, dmid, aggResult);
@@ -125,7 +125,7 @@ namespace Validator.Evaluator
 
                 // 3. Вычисляем итоговое выражение
 
-                var expression = new NCalc.Expression(resolvedExp);
+                var expression = new NCalc.Expression(resolvedExp, ExpressionOptions.DecimalAsDefault);
                 SetupEvaluateFunctions(expression);
                 bool passed = EvaluateExpression(expression, resolvedExp, formula);
 
@@ -231,7 +231,7 @@ namespace Validator.Evaluator
                 {
                     // A DMID with no record in this line item yields 0.
                     double value = GetVariableValueForLineItem(varName, kvp.Value);
-                    expression.Parameters[varName] = value;
+                    expression.Parameters[varName] = (decimal)value;
                     substitutions[varName] = value.ToString(CultureInfo.InvariantCulture);
 
                     // The text is used only for logs and the recorded error. The evaluation itself
@@ -263,7 +263,7 @@ namespace Validator.Evaluator
             foreach (var varName in GetFormulaVariables(formula))
             {
                 double value = GetVariableValue(varName, isTypeDim);
-                expression.Parameters[varName] = value;
+                expression.Parameters[varName] = (decimal)value;
                 substitutions[varName] = value.ToString(CultureInfo.InvariantCulture);
 
                 resolvedExp = Regex.Replace(resolvedExp, @"\b" + varName + @"\b", value.ToString(CultureInfo.InvariantCulture));
