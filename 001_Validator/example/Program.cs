@@ -1,15 +1,15 @@
-using System.Globalization;
+using System.Data;
+using CommonClass;
 using Microsoft.Extensions.Configuration;
 using Serilog;
 using Validator;
 using WebiDEAL.Models;
 
 // Checks one element instance with the element validator and prints whether it passed.
-// Usage: <instanceLogId> <elementId> <elementName> <yyyy-MM-dd> [validationVersion]
-if (args.Length < 4 || !int.TryParse(args[1], out var elementId)
-    || !DateTime.TryParseExact(args[3], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var reportingDate))
+// Usage: <instanceLogId>; the element, reporting date and version come from its SDMX instance log row.
+if (args.Length != 1)
 {
-    Console.Error.WriteLine("Usage: Validator.Example <instanceLogId> <elementId> <elementName> <yyyy-MM-dd> [validationVersion]");
+    Console.Error.WriteLine("Usage: Validator.Example <instanceLogId>");
     return 2;
 }
 
@@ -20,15 +20,16 @@ var configuration = new ConfigurationBuilder()
     .Build();
 Log.Logger = new LoggerConfiguration().MinimumLevel.Information().WriteTo.Console().CreateLogger();
 
-var instanceLog = new ClsInstanceLog(configuration)
+var row = new ClsSqlQuerys(configuration).SelectWithParameters(0,
+    $"SELECT {ClsInstanceLog.Columns} FROM SDMX_INSTANCE_LOG WHERE ID = @id", ("id", args[0])).Rows.Cast<DataRow>().FirstOrDefault();
+if (row == null)
 {
-    Id = args[0],
-    FormId = elementId,
-    ElementName = args[2],
-    ReportingDate = reportingDate,
-    ValidationVersion = args.Length > 4 ? args[4] : null
-};
+    Console.Error.WriteLine($"No SDMX instance log row has id {args[0]}.");
+    return 2;
+}
+
+var instanceLog = ClsInstanceLog.FromRow(configuration, row);
 bool passed = await new SDMXValidator(configuration).DimIdsValidator(instanceLog);
-Console.WriteLine($"Instance {instanceLog.Id} (element {elementId}, {reportingDate:yyyy-MM-dd}): {(passed ? "passed" : "failed")}");
+Console.WriteLine($"Instance {instanceLog.Id} (element {instanceLog.FormId}, {instanceLog.ReportingDate:yyyy-MM-dd}): {(passed ? "passed" : "failed")}");
 await Log.CloseAndFlushAsync();
 return passed ? 0 : 1;

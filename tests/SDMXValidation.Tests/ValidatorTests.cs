@@ -162,7 +162,7 @@ namespace SDMXValidation.Tests
             var config = _env.Config();
             Element(703, "DEPOSITS", "", "('DMI1', '-5', DATE '2025-03-31')");
             Rules(703, independent: new[] { Formula("DMI1 >= 0", "EVALUATION", "E", "E9", "DMI1") });
-            TestEnvironment.Exec("INSERT INTO EBR_CONTROL_TABLE (SR_NO, RETURN_ID, STATUS) VALUES (5, '703', 'P'), (6, '703', 'P')");
+            TestEnvironment.Exec("INSERT INTO EBR_CONTROL_TABLE (SR_NO, RETURN_ID, STATUS) VALUES (5, '703', 'P'), (6, '703', 'P'); UPDATE EBR_CONTROL_TABLE SET FILE_NAME = 'crdport_20250331.csv'");
             var instance = Instance(config, "I3", 703, "DEPOSITS");
             instance.SourceLocation = "ControlToTable";
             instance.CT_SrNo = 5;
@@ -174,6 +174,7 @@ namespace SDMXValidation.Tests
             Assert.Contains("E9", html);
             Assert.Equal("XF", TestEnvironment.Scalar("SELECT STATUS FROM EBR_CONTROL_TABLE WHERE SR_NO = 5"));
             Assert.Equal(name, TestEnvironment.Scalar("SELECT VALIDATION_FILE FROM EBR_CONTROL_TABLE WHERE SR_NO = 5"));
+            Assert.Equal("crdport_20250331.csv", TestEnvironment.Scalar("SELECT FILE_NAME FROM EBR_CONTROL_TABLE WHERE SR_NO = 5"));
             Assert.Equal("P", TestEnvironment.Scalar("SELECT STATUS FROM EBR_CONTROL_TABLE WHERE SR_NO = 6"));
             Assert.Equal(3, LogColumn("I3", "STATUS"));
         }

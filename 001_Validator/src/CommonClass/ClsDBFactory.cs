@@ -21,12 +21,14 @@ namespace CommonClass
         }
 
         /// <summary>
-        /// Does the work of the Oracle procedure SP_UPDATE_STATUS_AND_FILENAME_EBR.
+        /// Does the work of the Oracle procedure SP_UPDATE_STATUS_AND_FILENAME_EBR. An empty file
+        /// argument (Oracle's NULL) leaves its column as it is.
         /// </summary>
         public void UpdateStatusAndFileNameEBR(string status, string fileName, int srNo, string returnId, string validationFile, string renderFile)
         {
-            _sql.ExecuteWithParameters(0, "UPDATE EBR_CONTROL_TABLE SET STATUS = @status, FILE_NAME = @fileName, VALIDATION_FILE = @validationFile, " +
-                    "RENDER_FILE = @renderFile, DTU = now() WHERE SR_NO = @srNo AND RETURN_ID = @returnId",
+            _sql.ExecuteWithParameters(0, "UPDATE EBR_CONTROL_TABLE SET STATUS = @status, FILE_NAME = COALESCE(NULLIF(@fileName, ''), FILE_NAME), " +
+                    "VALIDATION_FILE = COALESCE(NULLIF(@validationFile, ''), VALIDATION_FILE), " +
+                    "RENDER_FILE = COALESCE(NULLIF(@renderFile, ''), RENDER_FILE), DTU = now() WHERE SR_NO = @srNo AND RETURN_ID = @returnId",
                 ("status", status), ("fileName", fileName), ("validationFile", validationFile), ("renderFile", renderFile),
                 ("srNo", srNo), ("returnId", returnId));
         }

@@ -27,7 +27,7 @@ namespace WebiDEAL.Models
     /// </summary>
     public class ClsInstanceLog
     {
-        internal const string Columns = "ID, FORM_ID, RETURN_ID, ELEMENT_NAME, REPORTING_DATE, STATUS, DTC, USER_ID, IS_AUDITED, SDMX_DOC_PATH, " +
+        public const string Columns = "ID, FORM_ID, RETURN_ID, ELEMENT_NAME, REPORTING_DATE, STATUS, DTC, USER_ID, IS_AUDITED, SDMX_DOC_PATH, " +
             "RETURN_VALIDATION, VALIDATION_VERSION, VERSION_SELECTED, SOURCE_LOCATION, CT_SR_NO, SDMX_ERROR_FILE_PATH, COMMENTS, REPORT_END_DT";
 
         private readonly IConfiguration _config;
@@ -75,7 +75,7 @@ namespace WebiDEAL.Models
                 "UPDATE SDMX_INSTANCE_LOG SET STATUS = @status WHERE ID = @id", ("status", status), ("id", id));
         }
 
-        internal static ClsInstanceLog FromRow(IConfiguration configuration, DataRow row)
+        public static ClsInstanceLog FromRow(IConfiguration configuration, DataRow row)
         {
             string? Text(string column) => row[column] == DBNull.Value ? null : row[column].ToString();
             return new ClsInstanceLog(configuration)
