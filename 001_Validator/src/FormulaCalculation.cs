@@ -544,8 +544,9 @@ public class FormulaCalculation
         }
         catch (Exception ex)
         {
+            // Rethrown so that the formula is skipped and nothing is written for it.
             logger.Error(ex, "[EVAL] NCalc evaluation FAILED for expression: {Expr}", expr);
-            return 0m;
+            throw;
         }
     }
 
@@ -609,7 +610,7 @@ public class FormulaCalculation
 
                 if (!string.IsNullOrWhiteSpace(dimId) &&
                     valObj != null &&
-                    decimal.TryParse(valObj.ToString(), out var dec))
+                    decimal.TryParse(valObj.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var dec))
                 {
                     lrhsLookup[dimId] = dec;
                 }
@@ -645,7 +646,7 @@ public class FormulaCalculation
                     continue;
                 }
 
-                if (!decimal.TryParse(valObj.ToString(), out var parsedValue))
+                if (!decimal.TryParse(valObj.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedValue))
                 {
                     continue;
                 }
@@ -668,7 +669,7 @@ public class FormulaCalculation
             if (firstRecord != null &&
                 firstRecord.TryGetValue("OBS_VALUE", out var valObj) &&
                 valObj != null &&
-                decimal.TryParse(valObj.ToString(), out var dec))
+                decimal.TryParse(valObj.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var dec))
             {
                 lookup[kvp.Key] = dec;
             }
@@ -739,7 +740,7 @@ public class FormulaCalculation
                         if (record.TryGetValue("OBS_VALUE", out var obsValue) && obsValue != null)
                         {
                             var valueStr = obsValue.ToString();
-                            if (decimal.TryParse(valueStr, out var decimalValue))
+                            if (decimal.TryParse(valueStr, NumberStyles.Number, CultureInfo.InvariantCulture, out var decimalValue))
                             {
                                 values.Add(decimalValue);
                             }

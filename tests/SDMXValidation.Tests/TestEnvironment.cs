@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
 
@@ -13,6 +14,9 @@ namespace SDMXValidation.Tests
     {
         public static readonly string ConnectionString = Environment.GetEnvironmentVariable("SDMX_TEST_CONNECTION")
             ?? "Host=localhost;Port=5432;Database=sdmx_test;Username=sdmx;Password=sdmx";
+
+        /// <summary>A culture that writes 1.234,5, unlike the stored data.</summary>
+        public static readonly CultureInfo CommaDecimal = new("de-DE");
 
         public string Repository { get; } = Directory.CreateTempSubdirectory("sdmx-test-").FullName;
         public string XmlDataBase => Path.Combine(Repository, "XmlDataBase");

@@ -19,16 +19,20 @@ namespace SDMXValidation.Tests
         [Fact]
         public async Task Job_WritesCalculationBack_ReportsErrors_AndMarksLogRowFailed()
         {
+            // The data is stored as 1250.4 whatever the culture of the machine.
+            System.Globalization.CultureInfo.CurrentCulture = TestEnvironment.CommaDecimal;
             var config = _env.Config();
             Element(701, "LOANS", "",
                 "('DMI1', '60', DATE '2025-03-31')", "('DMI2', '55', DATE '2025-03-31')", "('DMI3', '0', DATE '2025-03-31')",
                 "('DMI3', '7', DATE '2024-12-31')", "('DMI4', '1250.4', DATE '2025-03-31')", "('DMI5', '349.65', DATE '2025-03-31')",
-                "('DMI6', '0', DATE '2025-03-31')", "('DMI7', '0', DATE '2025-03-31')");
+                "('DMI6', '0', DATE '2025-03-31')", "('DMI7', '0', DATE '2025-03-31')",
+                "('DMI8', '7', DATE '2025-03-31')", "('DMI9', '0', DATE '2025-03-31')");
             Rules(701, dependent: new[]
             {
                 Formula("DMI3 = DMI1 + DMI2", "CALCULATION", "E", "C1", "DMI1", "DMI2", "DMI3"),
                 Formula("DMI6 = DMI4 + DMI5", "CALCULATION", "E", "C2", "DMI4", "DMI5", "DMI6"),
                 Formula("DMI7 = ROUND(DMI5 / DMI4, 4)", "CALCULATION", "E", "C3", "DMI4", "DMI5", "DMI7"),
+                Formula("DMI8 = DMI4 / DMI9", "CALCULATION", "E", "C4", "DMI4", "DMI9", "DMI8"),
                 Formula("DMI6 == DMI4 + DMI5", "EVALUATION", "E", "E002", "DMI4", "DMI5", "DMI6"),
                 Formula("DMI3 <= 100", "EVALUATION", "E", "E001", "DMI3"),
                 Formula("DMI2 > DMI1", "EVALUATION", "W", "W001", "DMI2")
@@ -47,6 +51,8 @@ namespace SDMXValidation.Tests
             // The equality over decimal data holds exactly; the right side's ROUND gives four digits.
             Assert.Equal("1600.05", Obs("LOANS", "DMID = 'DMI6'"));
             Assert.Equal("0.2796", Obs("LOANS", "DMID = 'DMI7'"));
+            // A division by zero writes nothing.
+            Assert.Equal("7", Obs("LOANS", "DMID = 'DMI8'"));
             var (name, html) = Report(701);
             Assert.Contains("Errors (E): 1", html);
             Assert.Contains("Total loans must not exceed 100", html);

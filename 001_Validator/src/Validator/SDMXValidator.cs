@@ -25,8 +25,9 @@ namespace Validator
         readonly Serilog.ILogger logger = Log.ForContext<ClsInstanceLog>();
 
         /// <summary>
-        /// Starts true and is changed only in the catch block of DimIdsValidator, so the
-        /// control-table error is logged only after an attempted update returned false.
+        /// Set to true at the start of the catch block of DimIdsValidator and changed there only by
+        /// the control-table update, so the control-table error is logged only after an attempted
+        /// update returned false in that call.
         /// </summary>
         bool isUpdated = true;
 
@@ -320,6 +321,7 @@ namespace Validator
             catch (Exception ex)
             {
                 logger.Error(ex, " Error occurred while processing instance {InstanceId}", instanceLog.Id);
+                isUpdated = true;
 
                 // In the error path the control table gets only the XF status, with no report file
                 // name.

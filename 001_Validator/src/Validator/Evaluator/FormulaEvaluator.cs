@@ -418,8 +418,9 @@ namespace Validator.Evaluator
 
         private double GetObsValue(Dictionary<string, object> record)
         {
-            // Parsing uses the current culture. Missing, null or unparsable values become 0.
-            if (record.TryGetValue("OBS_VALUE", out var raw) && double.TryParse(raw?.ToString(), out var value))
+            // Parsing uses the invariant culture, as the values are stored. Missing, null or
+            // unparsable values become 0.
+            if (record.TryGetValue("OBS_VALUE", out var raw) && double.TryParse(raw?.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
             {
                 return value;
             }
