@@ -157,8 +157,8 @@ namespace SDMXReturnValidationService
 
                     double val = 0d;
                     // A null or unparseable OBS_VALUE is stored as 0 rather than skipped. Parsing
-                    // uses the current culture.
-                    double.TryParse(row["OBS_VALUE"]?.ToString(), out val);
+                    // uses the invariant culture, as the values are stored.
+                    double.TryParse(row["OBS_VALUE"]?.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val);
 
                     if (!isTypeDim)
                     {

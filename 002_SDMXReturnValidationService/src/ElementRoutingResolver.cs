@@ -115,10 +115,11 @@ namespace SDMXReturnValidationService
             catch (Exception ex)
             {
                 _logger.Warning(ex, "[Resolver] Failed to resolve master data for DMID={DMID}.", dimId);
+                return null;
             }
 
             // Null results are cached too, so a DMID the table does not know costs at most one
-            // query. Keys ignore case.
+            // query; a failed query is not cached and is tried again. Keys ignore case.
             _masterCache[dimId] = result;
             return result;
         }

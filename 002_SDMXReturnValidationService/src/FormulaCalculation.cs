@@ -433,13 +433,13 @@ namespace SDMXReturnValidationService
 
                 var raw = expr.Evaluate();
                 // Any evaluation or conversion failure, including an out-of-range result, is
-                // caught below and yields 0. That 0 is then stored and written like a real result.
+                // logged below and rethrown, so the formula is skipped and nothing is written.
                 return Convert.ToDecimal(raw);
             }
             catch (Exception ex)
             {
                 logger.Error(ex, "[CALC][EVAL][Agg][PerLine] Failed to evaluate expression for LineItem={LineItem}.", lineItem);
-                return 0m;
+                throw;
             }
         }
 
@@ -625,8 +625,9 @@ namespace SDMXReturnValidationService
             }
             catch (Exception ex)
             {
+                // Rethrown so that the formula is skipped and nothing is written for it.
                 logger.Error(ex, "[CALC][EVAL] Failed to evaluate expression. Final={Expr}", expression);
-                return 0m;
+                throw;
             }
         }
 
@@ -641,12 +642,16 @@ namespace SDMXReturnValidationService
                     return typeDimDict.Select(kvp => (kvp.Key, (decimal)kvp.Value));
                 }
 
+                if (dimDbResult?.NormalDims != null && dimDbResult.NormalDims.TryGetValue(dimId, out var normalValue))
+                    return new[] { (string.Empty, (decimal)normalValue) };
+
                 return Enumerable.Empty<(string, decimal)>();
             }
 
             // Whole-column aggregates run over every line item of the dim. For {A:2, B:0, C:4}:
             // SUM 6, MIN 0, MAX 4, COUNT 3 and AVG 2. COUNT includes zero entries, unlike the
-            // per-line COUNT. An absent or empty dim gives 0 for every function.
+            // per-line COUNT. A normal dim counts as one entry with its value. An absent or empty
+            // dim gives 0 for every function.
             expr = Regex.Replace(expr, @"SUM\s*\(\s*(DMI\d+)\s*\)",
                 match => GetValuesForDim(match.Groups[1].Value)
                     .Sum(d => d.value)
@@ -943,15 +948,15 @@ namespace SDMXReturnValidationService
             string formattedDate = reportingDate.Value.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
 
             var groupedByTable = _pendingWrites.Values
-                .GroupBy(p => p.TableName, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(p => (Table: p.TableName.ToUpperInvariant(), p.ProviderId));
 
             int tableCount = 0;
             foreach (var group in groupedByTable)
             {
                 tableCount++;
-                string tableName = group.Key;
-                // The provider id of the first buffered write is used for the whole table group,
-                // including the fallback.
+                string tableName = group.First().TableName;
+                // Writes are grouped by table and provider id, so each group runs against its own
+                // provider, including the fallback.
                 int providerId = group.First().ProviderId;
 
                 var sb = new StringBuilder();

@@ -113,13 +113,9 @@ namespace SDMXReturnValidationService
                     }
 
                     // Aggregate formulas whose argument is not a bare TypeDim DMI, or whose target
-                    // is the same element, are summed over whole dimensions, provided any TypeDims
-                    // exist. Failures are recorded once under ALL_LINEITEMS with the rule's own
-                    // error type.
-                    if (_dimDbResult?.TypeDims?.Count > 0)
-                    {
-                        return EvaluateTypeDimAggregate(formula);
-                    }
+                    // is the same element, are summed over whole dimensions, NormalDims included.
+                    // Failures are recorded once under ALL_LINEITEMS.
+                    return EvaluateTypeDimAggregate(formula, dependentErrorType);
                 }
 
                 if (shouldEvaluatePerLineItem)
@@ -141,8 +137,7 @@ namespace SDMXReturnValidationService
             catch (Exception ex)
             {
                 logger.Error(ex, "Evaluation failed for formula: {Formula}", formula.EXP);
-                // An exception caught here returns false without adding anything to the failed
-                // validations.
+                AddValidationError(formula, formula.EXP, string.Empty, dependentErrorType);
                 return false;
             }
             finally
@@ -211,7 +206,7 @@ namespace SDMXReturnValidationService
                 : "E";
         }
 
-        private bool EvaluateTypeDimAggregate(Formula formula)
+        private bool EvaluateTypeDimAggregate(Formula formula, string? dependentErrorType)
         {
             try
             {
@@ -221,7 +216,7 @@ namespace SDMXReturnValidationService
                 exp = ReplaceAggregatorFunctions(exp);
 
                 // Replace other variables
-                foreach (var variable in formula.variableList)
+                foreach (var variable in GetFormulaVariables(formula))
                 {
                     if (Regex.IsMatch(exp, @"\b" + Regex.Escape(variable) + @"\b", RegexOptions.IgnoreCase))
                     {
@@ -239,7 +234,7 @@ namespace SDMXReturnValidationService
                 {
                     logger.Warning("[EVAL][Aggregate] Evaluation FAILED. Logging single error entry.");
                     // For simplicity, we log the aggregate result failure as one error.
-                    AddValidationError(formula, exp, lineItem: "ALL_LINEITEMS");
+                    AddValidationError(formula, exp, lineItem: "ALL_LINEITEMS", dependentErrorType);
                 }
                 else
                 {
@@ -251,7 +246,7 @@ namespace SDMXReturnValidationService
             catch (Exception ex)
             {
                 logger.Error(ex, "TypeDim Aggregate evaluation FAILED: {Formula}", formula.EXP);
-                AddValidationError(formula, formula.EXP, lineItem: "ALL_LINEITEMS");
+                AddValidationError(formula, formula.EXP, lineItem: "ALL_LINEITEMS", dependentErrorType);
                 return false;
             }
         }
@@ -288,7 +283,7 @@ namespace SDMXReturnValidationService
 
                 // Step 2: replace remaining variables (non-aggregate)
                 var variableResolutions = new List<(string variable, string valueDisplay, bool found)>();
-                foreach (var variable in formula.variableList)
+                foreach (var variable in GetFormulaVariables(formula))
                 {
                     if (!Regex.IsMatch(resolvedExp, @"\b" + Regex.Escape(variable) + @"\b", RegexOptions.IgnoreCase))
                     {
@@ -392,8 +387,8 @@ namespace SDMXReturnValidationService
 
         /// <summary>
         /// These aggregates span every entry of the dimension. For {A:2, B:0, C:4}: SUM gives 6.0,
-        /// MIN 0.0, MAX 4.0, COUNT 3.0 and AVG 2.0. A dimension missing from TypeDims gives 0.0 for
-        /// all five, even when it exists in NormalDims.
+        /// MIN 0.0, MAX 4.0, COUNT 3.0 and AVG 2.0. A dimension held only in NormalDims is one
+        /// entry with its value; one in neither gives 0.0 for all five.
         /// </summary>
         private string ReplaceAggregatorFunctions(string expr)
         {
@@ -881,6 +876,11 @@ namespace SDMXReturnValidationService
                 // The decimal cast is deferred until the aggregate enumerates. A NaN, infinite or
                 // out-of-range double then throws OverflowException inside the regex callback.
                 return dict.Select(kvp => (kvp.Key, (decimal)kvp.Value));
+            }
+            // A NormalDims value is one entry of its own.
+            if (_dimDbResult?.NormalDims != null && _dimDbResult.NormalDims.TryGetValue(dimId, out var normal))
+            {
+                return new[] { (string.Empty, (decimal)normal) };
             }
             return Enumerable.Empty<(string Key, decimal Value)>();
         }

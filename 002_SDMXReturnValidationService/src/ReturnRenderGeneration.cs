@@ -338,7 +338,7 @@ public class ReturnRenderGeneration
                     var independentCodes = new HashSet<double>();
                     foreach (var token in independentMap.Split('|', StringSplitOptions.RemoveEmptyEntries))
                     {
-                        if (double.TryParse(token, out var independentCode))
+                        if (double.TryParse(token, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var independentCode))
                         {
                             independentCodes.Add(independentCode);
                         }
@@ -1101,7 +1101,7 @@ public class ReturnRenderGeneration
                     }
 
                     var obsValue = row["OBS_VALUE"].ToString()!;
-                    if (double.TryParse(obsValue, out var numericValue))
+                    if (double.TryParse(obsValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var numericValue))
                     {
                         excelCell.SetCellValue(numericValue);
                     }
@@ -1135,7 +1135,7 @@ public class ReturnRenderGeneration
                             }
 
                             var targetCell = excelRow.GetCell(targetColIdx) ?? excelRow.CreateCell(targetColIdx);
-                            if (double.TryParse(openDimValue, out var openDimNumber))
+                            if (double.TryParse(openDimValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var openDimNumber))
                             {
                                 targetCell.SetCellValue(openDimNumber);
                             }
@@ -1257,7 +1257,7 @@ public class ReturnRenderGeneration
 
             // Text that parses as a number is written as a numeric cell; DBNull becomes an empty
             // string.
-            if (obsValue != null && double.TryParse(obsValue.ToString(), out var n))
+            if (obsValue != null && double.TryParse(obsValue.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var n))
             {
                 cell.SetCellValue(n);
             }
@@ -1288,7 +1288,7 @@ public class ReturnRenderGeneration
                     var targetCell = xlRow.GetCell(targetColIdx) ?? xlRow.CreateCell(targetColIdx);
                     var cellText = value?.ToString() ?? string.Empty;
 
-                    if (double.TryParse(cellText, out var companionNumber))
+                    if (double.TryParse(cellText, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var companionNumber))
                     {
                         targetCell.SetCellValue(companionNumber);
                     }
@@ -2115,7 +2115,8 @@ public class ReturnRenderGeneration
     }
 
     /// <summary>
-    /// Text and cached text formula results are parsed with the current culture.
+    /// Text and cached text formula results are parsed with the invariant culture, as codes are
+    /// written.
     /// </summary>
     private static bool TryGetDouble(ICell cell, out double value)
     {
@@ -2132,7 +2133,7 @@ public class ReturnRenderGeneration
                 value = cell.NumericCellValue;
                 return true;
             case CellType.String:
-                return double.TryParse(cell.StringCellValue, out value);
+                return double.TryParse(cell.StringCellValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
             case CellType.Formula:
                 if (cell.CachedFormulaResultType == CellType.Numeric)
                 {
@@ -2140,7 +2141,7 @@ public class ReturnRenderGeneration
                     return true;
                 }
 
-                return cell.CachedFormulaResultType == CellType.String && double.TryParse(cell.StringCellValue, out value);
+                return cell.CachedFormulaResultType == CellType.String && double.TryParse(cell.StringCellValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
             default:
                 return false;
         }

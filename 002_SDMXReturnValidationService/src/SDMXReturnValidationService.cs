@@ -90,13 +90,17 @@ public class SDMXReturnValidationService : BackgroundService
             generationTimer = new System.Timers.Timer();
             generationTimer.Interval = interval;
             generationTimer.Elapsed += GenerationTimer_Elapsed;
-            generationTimer.Enabled = true;
+            // Enabled only once the first run ends, so that run and a timer run never overlap.
+            generationTimer.Enabled = false;
 
-            // Start processing immediately
-            GenerationProcessor();
+            // Start processing immediately, off the host's start-up, which goes on meanwhile
+            Task.Run(() =>
+            {
+                GenerationProcessor();
 
-            // Start the timer
-            generationTimer.Start();
+                // Start the timer
+                generationTimer.Start();
+            });
         }
         catch (Exception ex)
         {

@@ -140,6 +140,12 @@ namespace SDMXReturnValidationService
                     outfs.WriteLine($"<h2>Validation Report ({Rdate.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture)})</h2>");
                     outfs.WriteLine($"<p><b>Errors (E): {errorCountE}</b> &nbsp;&nbsp; <b>Warnings (W): {errorCountW}</b></p>");
 
+                    if (hasRegex)
+                    {
+                        outfs.WriteLine($"<h2>{header("RegexHeader")}</h2>");
+                        WriteRegexTableFromList(outfs, regexResults, header);
+                    }
+
                     if (hasFormula)
                     {
                         // ErrorType is compared case-insensitively. Results whose type is null or
@@ -158,6 +164,12 @@ namespace SDMXReturnValidationService
                             WriteFormulaTableFromList(returnCode, outfs, warnFormulas, masterDataCache, headerMap, Rdate);
                         }
                     }
+
+                    if (hasOpenField)
+                    {
+                        outfs.WriteLine($"<h2>{header("OpenFieldHeader")}</h2>");
+                        WriteRegexTableFromList(outfs, openFieldResults, header);
+                    }
                     outfs.WriteLine("</body></html>");
                 }
 
@@ -173,6 +185,19 @@ namespace SDMXReturnValidationService
         }
 
 
+
+        // ==========================================================
+        // WRITE REGEX OR OPEN-FIELD RESULTS TABLE
+        // ==========================================================
+        private static void WriteRegexTableFromList(StreamWriter outfs, List<RegexValidationResult> results, Func<string, string> header)
+        {
+            string[] columns = { "ErrorMessage", "DimId", "Value", "Field" };
+            outfs.WriteLine("<table>");
+            outfs.WriteLine("<thead><tr>" + string.Concat(columns.Select(c => "<th>" + header(c) + "</th>")) + "</tr></thead><tbody>");
+            foreach (var r in results)
+                outfs.WriteLine("<tr>" + string.Concat(new[] { r.ErrorMessage, r.DimId, r.Value, r.Field }.Select(v => "<td>" + WebUtility.HtmlEncode(v ?? "") + "</td>")) + "</tr>");
+            outfs.WriteLine("</tbody></table>");
+        }
 
         // ==========================================================
         // WRITE FORMULA RESULTS TABLE

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.Configuration;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
@@ -17,14 +18,21 @@ namespace SDMXValidation.Tests
         private static readonly DateTime RDate = new(2025, 3, 31);
         private readonly TestEnvironment _env = new();
         private readonly IConfiguration _config;
+        private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
 
         public RenderTests()
         {
+            // Codes and data are written as 1234.5 whatever the culture of the machine.
+            CultureInfo.CurrentCulture = TestEnvironment.CommaDecimal;
             _config = _env.Config();
             TestEnvironment.Exec("INSERT INTO BANK_DETAIL (BANK_CODE, BANK_NAME) VALUES ('B001', 'Test Bank Ltd')");
         }
 
-        public void Dispose() => _env.Dispose();
+        public void Dispose()
+        {
+            CultureInfo.CurrentCulture = _culture;
+            _env.Dispose();
+        }
 
         [Fact]
         public void Render_FillsMappedCellsAndGeneralInformation_AndRecordsWorkbookName()

@@ -28,6 +28,13 @@ namespace SDMXValidation.Tests
                      $"VALUES ('{id}', {formId}, {returnId}, '{date}', 11, 'R{returnId}_Instance.xml')");
         }
 
+        /// <summary>Waits up to 30 s for the condition.</summary>
+        public static async Task Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+                await Task.Delay(100);
+        }
+
         public static string Statuses() =>
             (string)Scalar("SELECT string_agg(ID || ':' || STATUS, ' ' ORDER BY ID) FROM SDMX_INSTANCE_LOG");
 
@@ -45,6 +52,7 @@ namespace SDMXValidation.Tests
             var service = new Service(ServiceFixture.Config(env, ("Interval", "200")));
 
             await service.StartAsync(CancellationToken.None);
+            await Task.Delay(500);
             Assert.Null(ServiceFixture.ReturnLog());
             await service.StopAsync(CancellationToken.None);
 
@@ -95,8 +103,11 @@ namespace SDMXValidation.Tests
             ServiceFixture.Instances(3001, "2026-03-31", ("b1", 101));
             var service = new Service(ServiceFixture.Config(env));
 
-            // The first poll runs inside StartAsync; the second date waits until the first is done.
+            // The first poll runs beside the host's start, which StartAsync does not hold up; the
+            // second date waits until the first is done.
             await service.StartAsync(CancellationToken.None);
+            Assert.NotEqual("5| 5|", ServiceFixture.ReturnLog());
+            await ServiceFixture.Until(() => ServiceFixture.ReturnLog() == "5| 5|");
             await service.StopAsync(CancellationToken.None);
 
             // No template: rendering fails (5) with no report; element statuses are left InProcess.

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Npgsql;
 using SDMXReturnValidationService;
 using Xunit;
@@ -39,10 +40,12 @@ namespace SDMXValidation.Tests
         [Fact]
         public void ValidationComputesWritesBackChecksAndReportsFailures()
         {
+            // The data is stored as 1250.4 whatever the culture of the machine.
+            CultureInfo.CurrentCulture = TestEnvironment.CommaDecimal;
             using var env = new TestEnvironment();
             ServiceFixture.Return(3001, 101);
             ServiceFixture.Instances(3001, Date, ("a1", 101));
-            Element(101, false, "DMI1=1250.4", "DMI2=349.65", "DMI3=0", "DMI4=0");
+            Element(101, false, "DMI1=1250.4", "DMI2=349.65", "DMI3=0", "DMI4=0", "DMI5=7", "DMI6=0");
             Exec("INSERT INTO LND_FACT_EBR_E101 VALUES ('DMI3', '7', '2026-02-28', 'R010_C03', 'B1')");
             Exec("INSERT INTO RBR_TBL_INFO VALUES (1, 'RBR_DESC_T1'); UPDATE EBR_MASTER_TABLE SET RBR_TBL_ID_FK = 1;" +
                  "CREATE TABLE RBR_DESC_T1 (CODE text, DESCR text); INSERT INTO RBR_DESC_T1 VALUES ('R010', 'Loans')");
@@ -53,7 +56,9 @@ namespace SDMXValidation.Tests
             Run(env, """
                 [{"EXP":"DMI3=DMI1+DMI2","formulaType":"CALCULATION"},
                  {"EXP":"DMI4=ROUND(DMI2/DMI1,4)","formulaType":"CALCULATION"},
+                 {"EXP":"DMI5=DMI1/DMI6","formulaType":"CALCULATION"},
                  {"EXP":"DMI3==DMI1+DMI2","formulaType":"EVALUATION","errorType":"E","errorCode":"C1","variableList":["DMI3"]},
+                 {"EXP":"SUM(DMI1)==1250.4","formulaType":"EVALUATION","errorType":"E","errorCode":"C4","variableList":["DMI1"]},
                  {"EXP":"DMI1<DMI2","formulaType":"EVALUATION","errorType":"E","errorCode":"C2","variableList":["DMI1","DMI2"]},
                  {"EXP":"DMI2>DMI1","formulaType":"EVALUATION","errorType":"W","errorCode":"C3","variableList":["DMI2"]}]
                 """);
@@ -63,6 +68,8 @@ namespace SDMXValidation.Tests
             Assert.Equal("0.2796", Obs(101, "DMID = 'DMI4'"));
             Assert.Equal("1600.05", Obs(101, $"DMID = 'DMI3' AND RDATE = '{Date}'"));
             Assert.Equal("7", Obs(101, "DMID = 'DMI3' AND RDATE <> '2026-03-31'"));
+            // A division by zero writes nothing.
+            Assert.Equal("7", Obs(101, "DMID = 'DMI5'"));
             var log = ServiceFixture.ReturnLog().Split('|');
             Assert.Equal("3", log[0]);
             Assert.StartsWith("SdmxFailedValidation_3001_", log[1]);
@@ -105,20 +112,30 @@ namespace SDMXValidation.Tests
             using var env = new TestEnvironment();
             ServiceFixture.Return(3001, 101, 102);
             ServiceFixture.Instances(3001, Date, ("a1", 101), ("a2", 102));
-            Element(101, false, "DMI1=0.05", "DMI2=0");
-            Element(102, true, "DMI11=0@A", "DMI11=0@B", "DMI12=0.05@A", "DMI12=2@B");
+            Element(101, false, "DMI1=0.05", "DMI2=0", "DMI3=0", "DMI4=0");
+            Element(102, true, "DMI11=0@A", "DMI11=0@B", "DMI12=0.05@A", "DMI12=2@B", "DMI13=0@A", "DMI13=0@B", "DMI14=5@A", "DMI14=5@B");
             env.Write("102/OpenFields.ndjson", "{\"TypeDimCol\":\"OTH_SPECIFY\"}\n");
 
             Run(env, """
                 [{"EXP":"DMI11=DMI12+DMI1","formulaType":"CALCULATION"},
                  {"EXP":"DMI2=SUM(DMI12)","formulaType":"CALCULATION"},
-                 {"EXP":"DMI11==DMI12+DMI1","formulaType":"EVALUATION","errorType":"E","variableList":["DMI11"]}]
+                 {"EXP":"DMI3=SUM(DMI1)*2","formulaType":"CALCULATION"},
+                 {"EXP":"DMI13=SUM(DMI12)+DMI1","formulaType":"CALCULATION"},
+                 {"EXP":"DMI14=SUM(DMI12)/DMI4","formulaType":"CALCULATION"},
+                 {"EXP":"DMI11==DMI12+DMI1","formulaType":"EVALUATION","errorType":"E","variableList":["DMI11"]},
+                 {"EXP":"SUM(DMI1)*41==DMI2","formulaType":"EVALUATION","errorType":"E","variableList":["DMI1"]},
+                 {"EXP":"SUM(DMI12)>=DMI1","formulaType":"EVALUATION","errorType":"E","variableList":["DMI12"]}]
                 """, ("TypeDimElements", "102"));
 
             // Per line: DMI12 of the line plus the other element's DMI1, digits kept; the per-line check passes.
             Assert.Equal("0.1", Obs(102, "DMID = 'DMI11' AND OTH_SPECIFY = 'A'"));
             Assert.Equal("2.05", Obs(102, "DMID = 'DMI11' AND OTH_SPECIFY = 'B'"));
             Assert.Equal("2.05", Obs(101, "DMID = 'DMI2'"));
+            // Aggregates of a normal dim take its value; per-line aggregates keep the digits; a
+            // line item that divides by zero writes nothing.
+            Assert.Equal("0.1", Obs(101, "DMID = 'DMI3'"));
+            Assert.Equal("0.1 2.05", Obs(102, "DMID = 'DMI13'"));
+            Assert.Equal("5 5", Obs(102, "DMID = 'DMI14'"));
             Assert.Equal("a1:2 a2:2", ServiceFixture.Statuses());
         }
 
@@ -157,16 +174,30 @@ namespace SDMXValidation.Tests
             var lockTx = connection.BeginTransaction();
             new NpgsqlCommand("SELECT 1 FROM LND_FACT_EBR_E101 WHERE DMID = 'DMI2' FOR UPDATE", connection, lockTx).ExecuteNonQuery();
             var service = new Service(ServiceFixture.Config(env));
-            var run = Task.Run(() => service.StartAsync(CancellationToken.None));
-            for (int i = 0; i < 300 && Scalar("SELECT STATUS FROM SDMX_RETURN_LOG WHERE RETURN_ID = 3002") is not 3; i++)
-                await Task.Delay(100);
+            await service.StartAsync(CancellationToken.None);
+            await ServiceFixture.Until(() => Scalar("SELECT STATUS FROM SDMX_RETURN_LOG WHERE RETURN_ID = 3002") is 3);
             lockTx.Commit();
-            await run;
+            await ServiceFixture.Until(() => Scalar("SELECT STATUS FROM SDMX_RETURN_LOG WHERE RETURN_ID = 3001") is 5);
             await service.StopAsync(CancellationToken.None);
 
             Assert.Equal("1", Obs(101, "DMID = 'DMI2'"));
             Assert.Equal("5|", Scalar("SELECT STATUS || '|' || COALESCE(MESSAGE, '') FROM SDMX_RETURN_LOG WHERE RETURN_ID = 3001"));
             Assert.Equal("a1:2 b1:3", ServiceFixture.Statuses());
+        }
+
+        [Fact]
+        public void ReportListsRegexAndOpenFieldFailures()
+        {
+            using var env = new TestEnvironment();
+            var folder = Path.Combine(env.Repository, "Instance", "3001");
+
+            var name = new ValidationReporter(folder, ServiceFixture.Config(env), Serilog.Log.Logger).ConvertValidationsToHtml(3001, new DateTime(2026, 3, 31), new(),
+                new() { new() { DimId = "DMI1", Value = "1.5", ErrorMessage = "Must be whole" } },
+                new() { new() { DimId = "DMI2", Value = "x", Field = "REMARKS", ErrorMessage = "Remarks in capitals" } }, 2);
+
+            var html = File.ReadAllText(Path.Combine(folder, name));
+            Assert.Contains("<tr><td>Must be whole</td><td>DMI1</td><td>1.5</td><td></td></tr>", html);
+            Assert.Contains("<tr><td>Remarks in capitals</td><td>DMI2</td><td>x</td><td>REMARKS</td></tr>", html);
         }
     }
 }
