@@ -92,9 +92,9 @@ namespace SDMXValidation.Tests
             // OTH_SPECIFY value one column right of the value (root OpenDimensionColumns).
             AddReturn(2200, (401, "LOANS"), (402, "OTHER"));
             CreateFactTable("LOANS", ", COUNTRY text",
-                "('D1', '150.5', DATE '2025-03-31', 'LN_A_1', 'ENT01', 'IN')",
+                "('D1', '150', DATE '2025-03-31', 'LN_A_1', 'ENT01', 'IN')",
                 "('D2', '250', DATE '2025-03-31', 'LN_A_1', 'ENT01', 'US')",
-                "('D3', '400', DATE '2025-03-31', 'LN_A_1', 'ENT01', 'ALLS')");
+                "('D3', '400.75', DATE '2025-03-31', 'LN_A_1', 'ENT01', 'ALLS')");
             CreateFactTable("OTHER", ", OTH_SPECIFY text",
                 "('D4', '75', DATE '2025-03-31', 'OT_1', 'ENT01', 'Gold coins')");
             _env.Write("401/EBR_MAPPING.xml", "<Mapping><Row RBR_Code=\"LN_A_1\" EBR_Code=\"2002\"/></Mapping>");
@@ -121,9 +121,9 @@ namespace SDMXValidation.Tests
             Assert.Equal("4:2200_31032025_Render.xlsx", ReturnLog(log.Id));
             using var wb = OpenRender(2200, "2200_31032025_Render.xlsx");
             var loans = wb.GetSheet("LOANS");
-            Assert.Equal(new[] { "Country|Amount", "IN|150.5", "US|250", "End of table|" },
+            Assert.Equal(new[] { "Country|Amount", "IN|150", "US|250", "End of table|" },
                 Enumerable.Range(1, 4).Select(r => Cell(loans, "A" + r) + "|" + Cell(loans, "B" + r)));
-            Assert.Equal(400, Cell(wb.GetSheet("LOANS_TOTAL"), "B1").NumericCellValue);
+            Assert.Equal(400.75, Cell(wb.GetSheet("LOANS_TOTAL"), "B1").NumericCellValue);
             var other = wb.GetSheet("OTHER");
             Assert.Equal(75, Cell(other, "B1").NumericCellValue);
             Assert.Equal("Gold coins", Cell(other, "C1").StringCellValue);
