@@ -123,8 +123,7 @@ namespace SDMXValidation.Tests
                  {"EXP":"DMI13=SUM(DMI12)+DMI1","formulaType":"CALCULATION"},
                  {"EXP":"DMI14=SUM(DMI12)/DMI4","formulaType":"CALCULATION"},
                  {"EXP":"DMI11==DMI12+DMI1","formulaType":"EVALUATION","errorType":"E","variableList":["DMI11"]},
-                 {"EXP":"SUM(DMI1)*41==DMI2","formulaType":"EVALUATION","errorType":"E","variableList":["DMI1"]},
-                 {"EXP":"SUM(DMI12)>=DMI1","formulaType":"EVALUATION","errorType":"E","variableList":["DMI12"]}]
+                 {"EXP":"SUM(DMI1)*41==DMI2","formulaType":"EVALUATION","errorType":"E","variableList":["DMI1","DMI2"]}]
                 """, ("TypeDimElements", "102"));
 
             // Per line: DMI12 of the line plus the other element's DMI1, digits kept; the per-line check passes.
