@@ -27,15 +27,10 @@ public class SDMXReturnValidationService : BackgroundService
 {
     private readonly Microsoft.Extensions.Configuration.IConfiguration _config;
     private readonly Serilog.ILogger _logger = Log.ForContext<SDMXReturnValidationService>();
-    private static DateTime fileUploadDate;
     private List<Task> runningTasks;
     private SemaphoreSlim semaphore;
-    private System.Timers.Timer _generationTimer;
     private System.Timers.Timer generationTimer; // To call GenerationProcessor() which will check request queue table
     private int parallelRunCount;
-    private List<Task> _runningTasks;
-    private Thread _extTaskThread;
-    private List<ValidationResult> _failedValidations = new List<ValidationResult>();
 
     /// <summary>
     /// Constructor for the SDMX Return Validation Service.
@@ -398,7 +393,7 @@ public class SDMXReturnValidationService : BackgroundService
                 _logger.Information($"SDMX Return Validation started for ReturnId={instanceLog.FormId} ReportingDate={instanceLog.ReportingDate}");
 
                 // A fresh list per return: returns validated side by side must not share results
-                List<ValidationResult> _failedValidations = new List<ValidationResult>();
+                List<ValidationResult> failedValidations = new List<ValidationResult>();
 
                 var routingResolver = new ElementRoutingResolver(dimensionMap, _config, _logger, hcProviderId);
 
@@ -425,7 +420,7 @@ public class SDMXReturnValidationService : BackgroundService
                 Stopwatch swEvalLoop = Stopwatch.StartNew();
                 FormulaEvaluator evaluator = new FormulaEvaluator(
                     dimensionMap,
-                    _failedValidations,
+                    failedValidations,
                     errorMessages,
                     _logger,
                     _config,
@@ -445,7 +440,7 @@ public class SDMXReturnValidationService : BackgroundService
                     evaluator.EvaluateFormula(formula);
                 }
                 swEvalLoop.Stop();
-                _logger.Information("[TIMER] Evaluation pass (EvaluateFormula loop) elapsed = {ElapsedMs} ms. FailedCount={FailedCount}", swEvalLoop.ElapsedMilliseconds, _failedValidations.Count);
+                _logger.Information("[TIMER] Evaluation pass (EvaluateFormula loop) elapsed = {ElapsedMs} ms. FailedCount={FailedCount}", swEvalLoop.ElapsedMilliseconds, failedValidations.Count);
 
                 /// 2️⃣ Create XBRL output folder
                 ///    Added new logic to calculate path for Non XBRL S  7000
@@ -468,13 +463,13 @@ public class SDMXReturnValidationService : BackgroundService
 
                 // Only ErrorType exactly "E" fails the return; "W" entries are counted for the
                 // report but never block rendering.
-                int errorCountE = _failedValidations.Count(v => v.ErrorType == "E");
-                int errorCountW = _failedValidations.Count(v => v.ErrorType == "W");
+                int errorCountE = failedValidations.Count(v => v.ErrorType == "E");
+                int errorCountW = failedValidations.Count(v => v.ErrorType == "W");
 
                 msgReport = reporter.ConvertValidationsToHtml(
                     instanceLog.FormId,
                     instanceLog.ReportingDate,
-                    _failedValidations,
+                    failedValidations,
                     new List<RegexValidationResult>(),
                     new List<RegexValidationResult>(),
                     errorCountE,
