@@ -305,7 +305,7 @@ public class SDMXReturnValidationService : BackgroundService
             string ReturnVersion = instanceLog.ValidationVersion;
 
             // Timing: path/version resolution + ProviderId resolution
-            Stopwatch sw2 = Stopwatch.StartNew();
+            Stopwatch swPaths = Stopwatch.StartNew();
             int parsedFormId = instanceLog.FormId;
             // True for FormId below 2000 or above 5000. Together with the range check below, only
             // 5001 to 6999 take the version lookup; 5000 itself fails the first test.
@@ -327,8 +327,8 @@ public class SDMXReturnValidationService : BackgroundService
                     XBRreturnFolder = Path.Combine(XBRreturnFolder, version);
                 }
             }
-            sw2.Stop();
-            _logger.Information("[TIMER] Path/version resolution elapsed = {ElapsedMs} ms. ReturnFolder={ReturnFolder}", sw2.ElapsedMilliseconds, XBRreturnFolder);
+            swPaths.Stop();
+            _logger.Information("[TIMER] Path/version resolution elapsed = {ElapsedMs} ms. ReturnFolder={ReturnFolder}", swPaths.ElapsedMilliseconds, XBRreturnFolder);
 
             // Timing: ResolveProviderIdForReturn
             Stopwatch swProv = Stopwatch.StartNew();
@@ -362,14 +362,14 @@ public class SDMXReturnValidationService : BackgroundService
 
                 // Dimension Processor
                 // Timing: ProduceDimsFromDb
-                Stopwatch sw3 = Stopwatch.StartNew();
+                Stopwatch swDims = Stopwatch.StartNew();
                 DimProducerReturn dimProducer = new DimProducerReturn(_config, _logger);
                 DimDbResult dimensionMap = dimProducer.ProduceDimsFromDb(elementIdMap, ReportingDate);
-                sw3.Stop();
-                _logger.Information("[TIMER] ProduceDimsFromDb elapsed = {ElapsedMs} ms. NormalDimsCount={NormalCount}, TypeDimsCount={TypeCount}", sw3.ElapsedMilliseconds, dimensionMap?.NormalDims?.Count ?? 0, dimensionMap?.TypeDims?.Count ?? 0);
+                swDims.Stop();
+                _logger.Information("[TIMER] ProduceDimsFromDb elapsed = {ElapsedMs} ms. NormalDimsCount={NormalCount}, TypeDimsCount={TypeCount}", swDims.ElapsedMilliseconds, dimensionMap?.NormalDims?.Count ?? 0, dimensionMap?.TypeDims?.Count ?? 0);
 
                 // Timing: Load validation + error message
-                Stopwatch sw51 = Stopwatch.StartNew();
+                Stopwatch swRules = Stopwatch.StartNew();
                 // A file holding JSON null gives an empty list. With nothing to evaluate there are
                 // no E errors, so the return is marked 2 and goes on to rendering.
                 List<Formula> validations = JsonConvert.DeserializeObject<List<Formula>>(File.ReadAllText(validationPath))
@@ -387,8 +387,8 @@ public class SDMXReturnValidationService : BackgroundService
                     errorMessages = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(errorMessagesPath))
                                     ?? new Dictionary<string, string>();
                 }
-                sw51.Stop();
-                _logger.Information("[TIMER] Load ReturnValidation.json/ErrorMessage.json elapsed = {ElapsedMs} ms. FormulaCount={FormulaCount}", sw51.ElapsedMilliseconds, validations?.Count ?? 0);
+                swRules.Stop();
+                _logger.Information("[TIMER] Load ReturnValidation.json/ErrorMessage.json elapsed = {ElapsedMs} ms. FormulaCount={FormulaCount}", swRules.ElapsedMilliseconds, validations?.Count ?? 0);
 
                 _logger.Information($"SDMX Return Validation started for ReturnId={instanceLog.FormId} ReportingDate={instanceLog.ReportingDate}");
 
@@ -458,7 +458,7 @@ public class SDMXReturnValidationService : BackgroundService
 
                 /// Create html file containing the failed validation results
                 // Timing: ConvertValidationsToHtml
-                Stopwatch sw7 = Stopwatch.StartNew();
+                Stopwatch swReport = Stopwatch.StartNew();
                 var reporter = new ValidationReporter(validationXbrlFolder, _config, _logger);
 
                 // Only ErrorType exactly "E" fails the return; "W" entries are counted for the
@@ -474,15 +474,15 @@ public class SDMXReturnValidationService : BackgroundService
                     new List<RegexValidationResult>(),
                     errorCountE,
                     errorCountW);
-                sw7.Stop();
-                _logger.Information("[TIMER] ConvertValidationsToHtml elapsed = {ElapsedMs} ms. ErrorCountE={ErrorE}, ErrorCountW={ErrorW}", sw7.ElapsedMilliseconds, errorCountE, errorCountW);
+                swReport.Stop();
+                _logger.Information("[TIMER] ConvertValidationsToHtml elapsed = {ElapsedMs} ms. ErrorCountE={ErrorE}, ErrorCountW={ErrorW}", swReport.ElapsedMilliseconds, errorCountE, errorCountW);
 
                 bool validationFailed = errorCountE > 0;
                 // Status values written by this method: 2 passed validation, 3 failed validation,
                 // 4 rendered, 5 rendering failed or an exception occurred.
                 int status = validationFailed ? 3 : 2;
 
-                Stopwatch sw10 = Stopwatch.StartNew();
+                Stopwatch swStatus = Stopwatch.StartNew();
                 // Update Return Result Table
                 ClsReturnValidation ord = new ClsReturnValidation(_config);
                 ord.UpdateReturnResult(instanceLog.Id, status, msgReport);
@@ -492,8 +492,8 @@ public class SDMXReturnValidationService : BackgroundService
                 {
                     instanceLog.UpdateValidationStatus(elementId, (validationFailed ? 3 : 2));
                 }
-                sw10.Stop();
-                _logger.Information("[TIMER] UpdateReturnResult + UpdateValidationStatus loop elapsed = {ElapsedMs} ms. ElementCount={Count}", sw10.ElapsedMilliseconds, instanceLog.ElementIds?.Count ?? 0);
+                swStatus.Stop();
+                _logger.Information("[TIMER] UpdateReturnResult + UpdateValidationStatus loop elapsed = {ElapsedMs} ms. ElementCount={Count}", swStatus.ElapsedMilliseconds, instanceLog.ElementIds?.Count ?? 0);
 
                 // If validation failed (status=3), skip rendering/generation to avoid downstream subscriptions.
                 if (status == 3)
@@ -512,7 +512,7 @@ public class SDMXReturnValidationService : BackgroundService
             /// 3️⃣ Rendering to xslt document
             bool result = false;
             string strErrorMessage = string.Empty;
-            Stopwatch sw4 = Stopwatch.StartNew();
+            Stopwatch swRender = Stopwatch.StartNew();
             ReturnRenderGeneration returnRender = new ReturnRenderGeneration(_config);
             result = returnRender.RenderingProcessor(elements, instanceLog, out strErrorMessage);
 
@@ -533,8 +533,8 @@ public class SDMXReturnValidationService : BackgroundService
                 // msgReport is still empty when no rules file existed.
                 ord.UpdateReturnResult(instanceLog.Id, 5, msgReport);
             }
-            sw4.Stop();
-            _logger.Information("[TIMER] RenderingProcessor elapsed = {ElapsedMs} ms. Success={Success}", sw4.ElapsedMilliseconds, result);
+            swRender.Stop();
+            _logger.Information("[TIMER] RenderingProcessor elapsed = {ElapsedMs} ms. Success={Success}", swRender.ElapsedMilliseconds, result);
         }
         catch (Exception ex)
         {
