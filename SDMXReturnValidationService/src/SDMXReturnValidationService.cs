@@ -306,11 +306,11 @@ public class SDMXReturnValidationService : BackgroundService
 
             // Timing: path/version resolution + ProviderId resolution
             Stopwatch swPaths = Stopwatch.StartNew();
-            int parsedFormId = instanceLog.FormId;
+            int formId = instanceLog.FormId;
             // True for FormId below 2000 or above 5000. Together with the range check below, only
             // 5001 to 6999 take the version lookup; 5000 itself fails the first test.
-            bool isNonXbrlNon6000 = parsedFormId < 2000 || parsedFormId > 5000;
-            string XBRreturnFolder = Path.Combine(
+            bool isNonXbrlNon6000 = formId < 2000 || formId > 5000;
+            string returnFolder = Path.Combine(
                 basePath,
                 xmlDataBaseFolder,
                 returnCode);
@@ -318,29 +318,29 @@ public class SDMXReturnValidationService : BackgroundService
             string version = string.Empty;
             // If the lookup returns an empty or blank version, the folder stays
             // basePath/XmlDataBasePath/FormId without a version segment.
-            if (isNonXbrlNon6000 && parsedFormId >= 5000 && parsedFormId < 7000)
+            if (isNonXbrlNon6000 && formId >= 5000 && formId < 7000)
             {
                 ClsNonXBRLReturn non = new ClsNonXBRLReturn(_config);
-                version = non.SelectVersionFromReportingDate(parsedFormId, instanceLog.ReportingDate);
+                version = non.SelectVersionFromReportingDate(formId, instanceLog.ReportingDate);
                 if (!string.IsNullOrWhiteSpace(version))
                 {
-                    XBRreturnFolder = Path.Combine(XBRreturnFolder, version);
+                    returnFolder = Path.Combine(returnFolder, version);
                 }
             }
             swPaths.Stop();
-            _logger.Information("[TIMER] Path/version resolution elapsed = {ElapsedMs} ms. ReturnFolder={ReturnFolder}", swPaths.ElapsedMilliseconds, XBRreturnFolder);
+            _logger.Information("[TIMER] Path/version resolution elapsed = {ElapsedMs} ms. ReturnFolder={ReturnFolder}", swPaths.ElapsedMilliseconds, returnFolder);
 
             // Timing: ResolveProviderIdForReturn
             Stopwatch swProv = Stopwatch.StartNew();
             // 0 means XML_Query.xml was missing or had no parseable ProviderId. The same value
             // goes to the routing resolver, the calculator and the evaluator.
-            int hcProviderId = ResolveProviderIdForReturn(XBRreturnFolder);
+            int providerId = ResolveProviderIdForReturn(returnFolder);
             swProv.Stop();
-            _logger.Information("[TIMER] ResolveProviderIdForReturn elapsed = {ElapsedMs} ms. ProviderId={ProviderId}", swProv.ElapsedMilliseconds, hcProviderId);
+            _logger.Information("[TIMER] ResolveProviderIdForReturn elapsed = {ElapsedMs} ms. ProviderId={ProviderId}", swProv.ElapsedMilliseconds, providerId);
 
 
             // Prepare validation folders & inputs
-            string validationFolder = Path.Combine(XBRreturnFolder, "ValidationRules", ReturnVersion);
+            string validationFolder = Path.Combine(returnFolder, "ValidationRules", ReturnVersion);
             // For example
             // basePath/XmlDataBasePath/FormId[/version]/ValidationRules/ValidationVersion/ReturnValidation.json.
             string validationPath = Path.Combine(validationFolder, "ReturnValidation.json");
@@ -395,7 +395,7 @@ public class SDMXReturnValidationService : BackgroundService
                 // A fresh list per return: returns validated side by side must not share results
                 List<ValidationResult> failedValidations = new List<ValidationResult>();
 
-                var routingResolver = new ElementRoutingResolver(dimensionMap, _config, _logger, hcProviderId);
+                var routingResolver = new ElementRoutingResolver(dimensionMap, _config, _logger, providerId);
 
                 // Timing: Calculation pass
                 Stopwatch swCalc = Stopwatch.StartNew();
@@ -403,9 +403,9 @@ public class SDMXReturnValidationService : BackgroundService
                 // were produced before the failure.
                 try
                 {
-                    FormulaCalculation calculator = new FormulaCalculation(_logger, _config, hcProviderId, routingResolver);
+                    FormulaCalculation calculator = new FormulaCalculation(_logger, _config, providerId, routingResolver);
                     bool hasTypeDims = dimensionMap != null && dimensionMap.TypeDims != null && dimensionMap.TypeDims.Count > 0;
-                    _logger.Information("[VAL] Starting calculation pass. HasTypeDims={HasTypeDims}, ProviderId={ProviderId}", hasTypeDims, hcProviderId);
+                    _logger.Information("[VAL] Starting calculation pass. HasTypeDims={HasTypeDims}, ProviderId={ProviderId}", hasTypeDims, providerId);
 
                     calculator.ExecuteCalculations(validations, dimensionMap, hasTypeDims, instanceLog.ReportingDate);
                 }
@@ -424,7 +424,7 @@ public class SDMXReturnValidationService : BackgroundService
                     errorMessages,
                     _logger,
                     _config,
-                    hcProviderId,
+                    providerId,
                     routingResolver
                 );
 
@@ -449,7 +449,7 @@ public class SDMXReturnValidationService : BackgroundService
                 // Uses the same 5001 to 6999 test as the version lookup. With the defaults, FormId
                 // 5500 and version V goes to basePath/NonXBRLOutPut/5500/V, and FormId 3000 goes
                 // to basePath/Instance/3000.
-                string validationXbrlFolder = (isNonXbrlNon6000 && parsedFormId >= 5000 && parsedFormId < 7000)
+                string validationXbrlFolder = (isNonXbrlNon6000 && formId >= 5000 && formId < 7000)
                     ? (string.IsNullOrWhiteSpace(version)
                         ? Path.Combine(basePath, outputPath, returnCode)
                         : Path.Combine(basePath, outputPath, returnCode, version))
