@@ -320,8 +320,7 @@ public class SDMXReturnValidationService : BackgroundService
             // basePath/XmlDataBasePath/FormId without a version segment.
             if (isNonXbrlNon6000 && formId >= 5000 && formId < 7000)
             {
-                ClsNonXBRLReturn non = new ClsNonXBRLReturn(_config);
-                version = non.SelectVersionFromReportingDate(formId, instanceLog.ReportingDate);
+                version = new ClsNonXBRLReturn(_config).SelectVersionFromReportingDate(formId, instanceLog.ReportingDate);
                 if (!string.IsNullOrWhiteSpace(version))
                 {
                     returnFolder = Path.Combine(returnFolder, version);
@@ -351,9 +350,6 @@ public class SDMXReturnValidationService : BackgroundService
             // to 3.
             if (File.Exists(validationPath))
             {
-                // Get ReportingDate
-                DateTime ReportingDate = instanceLog.ReportingDate;
-
                 // Prepare element → metadata mapping
                 // Key: "LND_FACT_EBR_" + el.Name, value: element Id
                 Dictionary<string, int> elementIdMap = elements.ToDictionary(
@@ -364,7 +360,7 @@ public class SDMXReturnValidationService : BackgroundService
                 // Timing: ProduceDimsFromDb
                 Stopwatch swDims = Stopwatch.StartNew();
                 DimProducerReturn dimProducer = new DimProducerReturn(_config, _logger);
-                DimDbResult dimensionMap = dimProducer.ProduceDimsFromDb(elementIdMap, ReportingDate);
+                DimDbResult dimensionMap = dimProducer.ProduceDimsFromDb(elementIdMap, instanceLog.ReportingDate);
                 swDims.Stop();
                 _logger.Information("[TIMER] ProduceDimsFromDb elapsed = {ElapsedMs} ms. NormalDimsCount={NormalCount}, TypeDimsCount={TypeCount}", swDims.ElapsedMilliseconds, dimensionMap?.NormalDims?.Count ?? 0, dimensionMap?.TypeDims?.Count ?? 0);
 
@@ -442,8 +438,7 @@ public class SDMXReturnValidationService : BackgroundService
                 swEvalLoop.Stop();
                 _logger.Information("[TIMER] Evaluation pass (EvaluateFormula loop) elapsed = {ElapsedMs} ms. FailedCount={FailedCount}", swEvalLoop.ElapsedMilliseconds, failedValidations.Count);
 
-                /// 2️⃣ Create XBRL output folder
-                ///    Added new logic to calculate path for Non XBRL S  7000
+                /// Create the output folder; non-XBRL returns get their own path
                 string outputPath = (_config["NXInstancePath"] ?? "NonXBRLOutPut\\").TrimEnd('\\', '/');
                 string XbrlOutputPath = (_config["InstancePath"] ?? "Instance\\").TrimEnd('\\', '/');
                 // Uses the same 5001 to 6999 test as the version lookup. With the defaults, FormId
@@ -484,13 +479,12 @@ public class SDMXReturnValidationService : BackgroundService
 
                 Stopwatch swStatus = Stopwatch.StartNew();
                 // Update Return Result Table
-                ClsReturnValidation ord = new ClsReturnValidation(_config);
-                ord.UpdateReturnResult(instanceLog.Id, status, msgReport);
+                new ClsReturnValidation(_config).UpdateReturnResult(instanceLog.Id, status, msgReport);
 
                 // Update Elements in Return Element Instance Table
                 foreach (string elementId in instanceLog.ElementIds)
                 {
-                    instanceLog.UpdateValidationStatus(elementId, (validationFailed ? 3 : 2));
+                    instanceLog.UpdateValidationStatus(elementId, validationFailed ? (int)Status.XF : 2);
                 }
                 swStatus.Stop();
                 _logger.Information("[TIMER] UpdateReturnResult + UpdateValidationStatus loop elapsed = {ElapsedMs} ms. ElementCount={Count}", swStatus.ElapsedMilliseconds, instanceLog.ElementIds?.Count ?? 0);
@@ -509,29 +503,25 @@ public class SDMXReturnValidationService : BackgroundService
                 _logger.Information("ReturnValidation.json not found for ReturnId=" + returnCode + ". Skipping validation and continuing with rendering.");
             }
 
-            /// 3️⃣ Rendering to xslt document
-            bool result = false;
-            string strErrorMessage = string.Empty;
+            /// Rendering to the xlsx template
             Stopwatch swRender = Stopwatch.StartNew();
             ReturnRenderGeneration returnRender = new ReturnRenderGeneration(_config);
-            result = returnRender.RenderingProcessor(elements, instanceLog, out strErrorMessage);
+            bool result = returnRender.RenderingProcessor(elements, instanceLog, out string strErrorMessage);
 
             if (result)
             {
                 _logger.Information("RenderingProcessor executed successfully.");
 
-                ClsReturnValidation retResult = new ClsReturnValidation(_config);
                 // On success the renderer's message replaces the validation report in the stored
                 // result.
-                retResult.UpdateReturnResult(instanceLog.Id, 4, strErrorMessage);
+                new ClsReturnValidation(_config).UpdateReturnResult(instanceLog.Id, 4, strErrorMessage);
             }
             else
             {
                 _logger.Error("RenderingProcessor  geeting error.");
 
-                ClsReturnValidation ord = new ClsReturnValidation(_config);
                 // msgReport is still empty when no rules file existed.
-                ord.UpdateReturnResult(instanceLog.Id, 5, msgReport);
+                new ClsReturnValidation(_config).UpdateReturnResult(instanceLog.Id, 5, msgReport);
             }
             swRender.Stop();
             _logger.Information("[TIMER] RenderingProcessor elapsed = {ElapsedMs} ms. Success={Success}", swRender.ElapsedMilliseconds, result);
@@ -540,15 +530,14 @@ public class SDMXReturnValidationService : BackgroundService
         {
             _logger.Error(ex, "Error in SDMXReturnValidation");
 
-            ClsReturnValidation ord = new ClsReturnValidation(_config);
             // Any exception, including one from rendering after a passed validation, sets the
             // return to 5 with an empty message and every element to 3.
-            ord.UpdateReturnResult(instanceLog.Id, 5, "");
+            new ClsReturnValidation(_config).UpdateReturnResult(instanceLog.Id, 5, "");
 
             foreach (string elementId in instanceLog.ElementIds)
             {
                 /// Update Elements in Return Element Instance Table
-                instanceLog.UpdateValidationStatus(elementId, 3);
+                instanceLog.UpdateValidationStatus(elementId, (int)Status.XF);
             }
         }
         finally
