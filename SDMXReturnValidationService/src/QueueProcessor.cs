@@ -15,7 +15,6 @@ namespace SDMXReturnValidationService
         private readonly IConfiguration _config;
         readonly ILogger logger = Log.ForContext<QueueProcessor>();
 
-        List<ClsInstanceLog> lstInstancelogDetails = new List<ClsInstanceLog>();
         ConcurrentDictionary<int, int?> dicRunningTasks = new ConcurrentDictionary<int, int?>();
         private ConcurrentQueue<ClsInstanceLog> _pendingReturns = new ConcurrentQueue<ClsInstanceLog>();
         /// <summary>
@@ -53,7 +52,7 @@ namespace SDMXReturnValidationService
                         .Distinct()
                         .ToList();
 
-                    // 🟢 2. Get all return metadata
+                    // Get all return metadata
                     var sDMXUtil = new ClsSdmxGenModel(_config);
                     var returnsMetadata = sDMXUtil.GetReturns();
 
@@ -168,20 +167,19 @@ namespace SDMXReturnValidationService
                 // 🔹 Check if returnId is already running
                 if (!dicRunningTasks.ContainsKey(returnId))
                 {
-                    var selectedEntry = candidate;
                     logger.Information(
                         "Return picked up by SDMX validation service: ReturnId = {returnId}, ReturnLogId = {returnLogId}, Status = {status}, ReportingDate = {reportingDate}, ValidationVersion = {validationVersion}, IsAudited = {isAudited}, ElementIds = {@elementIds}, SDMXDocPath = {sdmxDocPath}, DTC = {dtc}",
-                        selectedEntry.FormId,
-                        selectedEntry.Id,
-                        selectedEntry.Status,
-                        selectedEntry.ReportingDate,
-                        selectedEntry.ValidationVersion,
-                        selectedEntry.IsAudited,
-                        selectedEntry.ElementIds,
-                        selectedEntry.SDMXDocPath,
-                        selectedEntry.DTC);
+                        candidate.FormId,
+                        candidate.Id,
+                        candidate.Status,
+                        candidate.ReportingDate,
+                        candidate.ValidationVersion,
+                        candidate.IsAudited,
+                        candidate.ElementIds,
+                        candidate.SDMXDocPath,
+                        candidate.DTC);
 
-                    return selectedEntry;
+                    return candidate;
                 }
                 else
                 {
