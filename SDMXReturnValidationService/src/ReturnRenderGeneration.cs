@@ -1513,9 +1513,9 @@ public class ReturnRenderGeneration
                     continue;
                 }
 
-                var suffix = parts[1];
+                var prefix = parts[1];
 
-                if (string.IsNullOrEmpty(suffix))
+                if (string.IsNullOrEmpty(prefix))
                 {
                     continue;
                 }
@@ -1532,12 +1532,12 @@ public class ReturnRenderGeneration
 
                     // Guard: only strip when the text is strictly longer than the prefix.
                     var text = cell.StringCellValue;
-                    if (text is not null && text.Length > suffix.Length && text.StartsWith(suffix, StringComparison.Ordinal))
+                    if (text is not null && text.Length > prefix.Length && text.StartsWith(prefix, StringComparison.Ordinal))
                     {
                         // Worked example: rule "C:ID-" turns text "ID-42" in column C into "42". A
                         // cell that is exactly "ID-" is left unchanged, and results stay text
                         // cells.
-                        cell.SetCellValue(text[suffix.Length..]);
+                        cell.SetCellValue(text[prefix.Length..]);
                     }
                 }
             }
