@@ -870,7 +870,7 @@ public class ReturnRenderGeneration
 
     private void ApplySuffixToRbrCodes(
         DataTable dbTable,
-        string[] uniqueTableNames,
+        string[] uniqueColumnNames,
         string[] baseDimColumns,
         Dictionary<string, int> dimSuffixMap,
         string returnId = null)
@@ -938,7 +938,7 @@ public class ReturnRenderGeneration
 
             // Fallback (no dimension map): suffix by the order of distinct unique-column keys.
             var uniqueKeys = group
-                .Select(r => string.Join("|", uniqueTableNames.Select(col =>
+                .Select(r => string.Join("|", uniqueColumnNames.Select(col =>
                     r.Table.Columns.Contains(col) && !r.IsNull(col) ? r[col].ToString() : string.Empty)))
                 .Distinct()
                 .ToList();
@@ -952,7 +952,7 @@ public class ReturnRenderGeneration
 
                 foreach (var row in group.Where(row =>
                 {
-                    var value = string.Join("|", uniqueTableNames.Select(col =>
+                    var value = string.Join("|", uniqueColumnNames.Select(col =>
                         row.Table.Columns.Contains(col) && !row.IsNull(col) ? row[col].ToString() : string.Empty));
                     return value == currentKey;
                 }))
@@ -976,15 +976,15 @@ public class ReturnRenderGeneration
     /// "&lt;code&gt;.1", "&lt;code&gt;.2", ... in row order, matching the copies made by
     /// DuplicateExcelRows. Codes or columns beyond the shorter list are ignored.
     /// </summary>
-    private void MapUniqueColumnsToEbr(string[] baseEbr, string[] uniqueTableNames, DataTable uniqueColumn, Dictionary<string, (string MappedRBR, object OBS_VALUE)> rbrToObsMap, string returnId, string sheetName)
+    private void MapUniqueColumnsToEbr(string[] baseEbr, string[] uniqueColumnNames, DataTable distinctData, Dictionary<string, (string MappedRBR, object OBS_VALUE)> rbrToObsMap, string elementFolder, string sheetName)
     {
-        for (var i = 0; i < uniqueTableNames.Length && i < baseEbr.Length; i++)
+        for (var i = 0; i < uniqueColumnNames.Length && i < baseEbr.Length; i++)
         {
-            var uniqueColumnName = uniqueTableNames[i];
+            var uniqueColumnName = uniqueColumnNames[i];
             var ebr = baseEbr[i];
 
             var index = 1;
-            foreach (DataRow row in uniqueColumn.Rows)
+            foreach (DataRow row in distinctData.Rows)
             {
                 if (row.Table.Columns.Contains(uniqueColumnName))
                 {
@@ -993,7 +993,7 @@ public class ReturnRenderGeneration
                     // The key "<folder>|<sheet>|DIM|<code>.<n>" has the four parts
                     // FillExcelForMappedValues requires. The indexer overwrites, so a later
                     // mapping for the same code and sheet wins.
-                    var rbrKey = $"{returnId}|{sheetName}|DIM|{mappedRBR}";
+                    var rbrKey = $"{elementFolder}|{sheetName}|DIM|{mappedRBR}";
                     rbrToObsMap[rbrKey] = (mappedRBR, dimObsValue);
                     index++;
                 }
