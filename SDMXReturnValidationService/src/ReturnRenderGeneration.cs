@@ -586,9 +586,9 @@ public class ReturnRenderGeneration
                 continue;
             }
 
-            var dbUniqueTableName = dbSplit[0];                  // e.g., "ISO_CODE,NAME"
+            var dbUniqueColumnCsv = dbSplit[0];                  // e.g., "ISO_CODE,NAME"
             var dbTableName       = dbSplit[1];                  // e.g., "LU_ISO"
-            var uniqueColumnNames = dbUniqueTableName.Split(',', StringSplitOptions.RemoveEmptyEntries)
+            var uniqueColumnNames = dbUniqueColumnCsv.Split(',', StringSplitOptions.RemoveEmptyEntries)
                 .Select(x => x.Trim())
                 .ToArray();
 
@@ -633,7 +633,7 @@ public class ReturnRenderGeneration
                 }
 
                 // For SDMX export, SRNO must remain part of uniqueColumn,
-                // while dimName keeps only the base dbUniqueTableName columns.
+                // while dimName keeps only the base dbUniqueColumnCsv columns.
                 uniqueColumnNames = uniqueColumnNames.Append("SRNO").ToArray();
             }
 
@@ -671,7 +671,7 @@ public class ReturnRenderGeneration
             }
 
             // Query and merge data
-            var queryResult = GetDataTableFromXmlQuery(dbTableName, rDate, dbUniqueTableName, providerId);
+            var queryResult = GetDataTableFromXmlQuery(dbTableName, rDate, dbUniqueColumnCsv, providerId);
             // Rows at and after this count are treated as the ones appended by the merge below.
             // Earlier rows belong to previous dimElements and are not mapped again.
             var previousMergedDbCount = dbTable?.Rows.Count ?? 0;
@@ -805,9 +805,9 @@ public class ReturnRenderGeneration
             }
 
             // Drop the temporary dimension column so it is not carried into later merges.
-            if (dbTable.Columns.Contains(dbUniqueTableName))
+            if (dbTable.Columns.Contains(dbUniqueColumnCsv))
             {
-                dbTable.Columns.Remove(dbUniqueTableName);
+                dbTable.Columns.Remove(dbUniqueColumnCsv);
             }
 
             MapUniqueColumnsToEbr(independentMapPositions, uniqueColumnNames, distinctData, rbrToObsMap, subParts[0], sheetName);
