@@ -292,15 +292,15 @@ public class ReturnRenderGeneration
                         continue;
                     }
 
-                    foreach (var otherTotalSheet in otherSheetNames)
+                    foreach (var otherSheetName in otherSheetNames)
                     {
-                        if (!keptSheetsByName.ContainsKey(otherTotalSheet))
+                        if (!keptSheetsByName.ContainsKey(otherSheetName))
                         {
                             continue;
                         }
 
                         foreach (var indexEntry in ebrIndex.Where(x => x.Key.KeyCode == otherEbrTotalVariant
-                                     && string.Equals(x.Key.SheetName, otherTotalSheet, StringComparison.OrdinalIgnoreCase)))
+                                     && string.Equals(x.Key.SheetName, otherSheetName, StringComparison.OrdinalIgnoreCase)))
                         {
                             var (cellSheetName, cellRow, cellCol) = indexEntry.Value;
                             var leftoverCell = keptSheetsByName[cellSheetName].GetRow(cellRow)?.GetCell(cellCol);
@@ -848,8 +848,8 @@ public class ReturnRenderGeneration
 
         int sourceStart = startRow - 1;  // 0-based
         int sourceEnd = endRow - 1;  // 0-based
-        int rowHeight = sourceEnd - sourceStart + 1;
-        int totalShift = rowHeight * count;
+        int blockRowCount = sourceEnd - sourceStart + 1;
+        int totalShift = blockRowCount * count;
 
         // Shift all rows after source block downward to make room
         int shiftFrom = sourceEnd + 1;
@@ -859,10 +859,10 @@ public class ReturnRenderGeneration
         // Copy source block into each new slot
         for (int i = 1; i <= count; i++)
         {
-            for (int j = 0; j < rowHeight; j++)
+            for (int j = 0; j < blockRowCount; j++)
             {
                 var sourceRow = sheet.GetRow(sourceStart + j);
-                var targetRow = sheet.CreateRow(sourceStart + j + i * rowHeight);
+                var targetRow = sheet.CreateRow(sourceStart + j + i * blockRowCount);
                 CopyRow(sourceRow, targetRow, sheet, "." + i);
             }
         }
@@ -1150,11 +1150,11 @@ public class ReturnRenderGeneration
                 }
             }
 
-            var startNoReturnid = $"{element.Id}|";
+            var elementKeyPrefix = $"{element.Id}|";
 
             foreach (var key_value in rbrToEbrMap)
             {
-                if (!key_value.Key.StartsWith(startNoReturnid, StringComparison.Ordinal))
+                if (!key_value.Key.StartsWith(elementKeyPrefix, StringComparison.Ordinal))
                 {
                     continue;
                 }
