@@ -1449,8 +1449,7 @@ public class ReturnRenderGeneration
                 // LastCellNum is one past the last cell, so the new column goes right after the
                 // rightmost header. E.g. headers in A-D give 4, i.e. column E; a negative value
                 // (empty row) gives column 0.
-                var lastHeaderColumn = headerRow.LastCellNum >= 0 ? headerRow.LastCellNum : 0;
-                elementNameColumn = lastHeaderColumn;
+                elementNameColumn = headerRow.LastCellNum >= 0 ? headerRow.LastCellNum : 0;
 
                 var prevColumn = elementNameColumn - 1;
                 var prevHeaderStyle = prevColumn >= 0 ? headerRow.GetCell(prevColumn)?.CellStyle : null;
