@@ -53,7 +53,7 @@ namespace Validator
                 // ----------------------------------------------------
                 // Paths & setup
                 // ----------------------------------------------------
-                var sw1 = Stopwatch.StartNew();
+                var swJsonRead = Stopwatch.StartNew();
 
                 string repositoryPath = _config["RepositoryPath"] ?? string.Empty;
                 string databasePath = _config["XmlDataBasePath"] ?? string.Empty;
@@ -113,13 +113,13 @@ namespace Validator
                       ?? new Dictionary<string, string>()
                     : new Dictionary<string, string>();
 
-                sw1.Stop();
-                logger.Information("JSON reading completed in {Time} ms", sw1.ElapsedMilliseconds);
+                swJsonRead.Stop();
+                logger.Information("JSON reading completed in {Time} ms", swJsonRead.ElapsedMilliseconds);
 
                 // ----------------------------------------------------
                 // Fetch Data from DB
                 // ----------------------------------------------------
-                var sw2 = Stopwatch.StartNew();
+                var swDbFetch = Stopwatch.StartNew();
 
                 string elementName = instanceLog?.ElementName ?? string.Empty;
                 // The data table name is the element name with this prefix.
@@ -143,9 +143,9 @@ namespace Validator
                     ? dimProducer.ProduceDimsFromDb(elementNameDBT, instanceLog.ReportingDate, instanceLog.FormId.ToString(),instanceLog.VersionSelected)
                     : dimProducer.ProduceTypeDims(elementNameDBT, instanceLog.ReportingDate, instanceLog.FormId.ToString(), instanceLog.VersionSelected);
 
-                sw2.Stop();
+                swDbFetch.Stop();
                 logger.Information("DB fetch completed in {Time} ms ({Type})",
-                    sw2.ElapsedMilliseconds,
+                    swDbFetch.ElapsedMilliseconds,
                     isTypeDim ? "TypeDim" : "Non-TypeDim");
 
                 // FormulaCalculation is given the whole dependent list before any validation runs.
