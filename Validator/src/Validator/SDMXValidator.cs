@@ -470,9 +470,8 @@ namespace Validator
                 // Handle TypeDim data - already uses structured key
                 if (isTypeDim)
                 {
-                    foreach (var (key, records) in dimValues)
+                    foreach (var (lineItemKey, records) in dimValues)
                     {
-                        var lineItemKey = key;
                         var lineItemDisplay = TypeDimKey.ToDisplay(lineItemKey);
                         foreach (var record in records)
                         {
