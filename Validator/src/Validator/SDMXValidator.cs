@@ -58,7 +58,7 @@ namespace Validator
                 string repositoryPath = _config["RepositoryPath"] ?? string.Empty;
                 string databasePath = _config["XmlDataBasePath"] ?? string.Empty;
                 string elementId = instanceLog?.FormId.ToString() ?? string.Empty;
-                // ✅ FolderVersion location + fallback to 1.0.0
+                // FolderVersion location + fallback to 1.0.0
                 var folderVersion = instanceLog?.ValidationVersion ?? "1.0.0";
 
                 string validationsJsonPath;
@@ -974,7 +974,7 @@ namespace Validator
             logger.Information("TypeDim evaluation started - {LineItemCount} line items, {TotalRecords} total records",
                 dimValues.Count, dimValues.Sum(kvp => kvp.Value.Count));
 
-            // ✅ Aggregates need the COMPLETE structure (line item + header), not just records
+            // Aggregates need the COMPLETE structure (line item + header), not just records
             var evaluator = new FormulaEvaluator(dimValues, failedValidation, errorMappings, logger);
 
             // 1. MANDATORY: Evaluate dependent rules first (they can fix data for independent rules)
