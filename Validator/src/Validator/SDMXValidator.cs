@@ -899,7 +899,7 @@ namespace Validator
             logger.Information("Normal evaluation started - {RecordCount} total records", records.Count);
             var evaluator = new FormulaEvaluator(records, failedValidation, errorMappings, logger);
 
-            // 1. MANDATORY: Evaluate dependent rules first (they can fix data for independent rules)
+            // 1. MANDATORY: Evaluate dependent rules first
             if (isDependentCheck && dependentFormulas.Any())
             {
                 var filteredDependent = dependentFormulas
@@ -977,7 +977,7 @@ namespace Validator
             // Aggregates need the COMPLETE structure (line item + header), not just records
             var evaluator = new FormulaEvaluator(dimValues, failedValidation, errorMappings, logger);
 
-            // 1. MANDATORY: Evaluate dependent rules first (they can fix data for independent rules)
+            // 1. MANDATORY: Evaluate dependent rules first
             if (isDependentCheck && dependentFormulas.Any())
             {
                 var filteredDependent = dependentFormulas
