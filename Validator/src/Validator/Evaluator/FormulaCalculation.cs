@@ -330,11 +330,11 @@ public class FormulaCalculation
                         continue;
                     }
 
-                    var lrhsLookup = BuildLineItemLookup(records);
+                    var lineItemLookup = BuildLineItemLookup(records);
                     logger.Information("[CALC][TypeDim] LineItem={LineItem}, Lookup has {Count} entries: {@Lookup}",
-                        lineItemKey, lrhsLookup.Count, lrhsLookup.Select(kv => $"{kv.Key}={kv.Value}").ToList());
+                        lineItemKey, lineItemLookup.Count, lineItemLookup.Select(kv => $"{kv.Key}={kv.Value}").ToList());
 
-                    var result = EvaluateCalculationExpression(rhsExpression, lrhsLookup, dimValues, true);
+                    var result = EvaluateCalculationExpression(rhsExpression, lineItemLookup, dimValues, true);
                     logger.Information("[CALC][TypeDim] LineItem={LineItem}, RHS raw result={RawResult}", lineItemKey, result);
 
                     result = Math.Round(result, effectivePrecision, MidpointRounding.AwayFromZero);
@@ -599,7 +599,7 @@ public class FormulaCalculation
 
     private Dictionary<string, decimal> BuildLineItemLookup(List<Dictionary<string, object>> records)
     {
-        var lrhsLookup = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        var lookup = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var record in records)
         {
@@ -612,12 +612,12 @@ public class FormulaCalculation
                     valObj != null &&
                     decimal.TryParse(valObj.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var dec))
                 {
-                    lrhsLookup[dimId] = dec;
+                    lookup[dimId] = dec;
                 }
             }
         }
 
-        return lrhsLookup;
+        return lookup;
     }
 
     private Dictionary<string, decimal> BuildTypeDimAggregateLookup(
