@@ -28,7 +28,7 @@ namespace SDMXReturnValidationService
         private readonly int _providerId;
         private readonly ElementRoutingResolver _resolver;
 
-        // PERF FIX: Buffer for all UPDATE statements that need to be executed in bulk
+        // Buffer for all UPDATE statements that need to be executed in bulk
         // Key format: "DIMID" (or with "::NORMAL" suffix for normal flow updates)
         private readonly Dictionary<string, PendingWrite> _pendingWrites =
             new Dictionary<string, PendingWrite>(StringComparer.OrdinalIgnoreCase);
@@ -71,7 +71,7 @@ namespace SDMXReturnValidationService
 
             logger.Debug("[CALC] Processing {Count} CALCULATION formulas", calcFormulas.Count);
 
-            // PERF FIX: Reuse a single resolver/cache across all formulas in this call
+            // Reuse a single resolver/cache across all formulas in this call
             var resolver = _resolver ?? new ElementRoutingResolver(dimDbResult, _config, logger, _providerId);
 
             // Warm the master-record cache for every dim id referenced anywhere in these formulas
@@ -168,7 +168,7 @@ namespace SDMXReturnValidationService
                     formulaSw.ElapsedMilliseconds, targetDim, invokePerLineCalculation);
             }
 
-            // PERF FIX: Flush all buffered UPDATEs (grouped per table) once per call
+            // Flush all buffered UPDATEs (grouped per table) once per call
             FlushAllPendingWrites(reportingDate);
 
             totalSw.Stop();
@@ -268,7 +268,7 @@ namespace SDMXReturnValidationService
                     if (isAggregateFunction)
                     {
                         // Aggregate formula (SUM(DMI...) etc.) — evaluate per line item.
-                        // Clean semantics: aggregate over each line item's own values from the member dims.
+                        // Aggregate over each line item's own values from the member dims.
                         foreach (var lineItem in lineItems)
                         {
                             decimal aggregatedValue = EvaluateAggregateExpressionForLineItem(
@@ -307,7 +307,7 @@ namespace SDMXReturnValidationService
                         }
                     }
 
-                    // PERF FIX: Buffer updates instead of issuing them immediately
+                    // Buffer updates instead of issuing them immediately
                     QueuePendingWrite(targetDim, lineItemUpdates, resolver);
 
                     logger.Debug("[CALC][TypeDim] Formula Completed Successfully (queued for batch flush).");
@@ -533,7 +533,7 @@ namespace SDMXReturnValidationService
                     valueLookup[targetDim] = resultValue;
                     dimDbResult.NormalDims[targetDim] = (double)resultValue;
 
-                    // PERF FIX: Buffer update instead of issuing immediately
+                    // Buffer update instead of issuing immediately
                     var updates = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                     {
                         [string.Empty] = FormatCalculatedResult(resultValue, precision)
@@ -858,7 +858,7 @@ namespace SDMXReturnValidationService
                    Regex.IsMatch(name, @"^[A-Za-z][A-Za-z0-9_$#]*$");
         }
         // ==========================================================================
-        // PERF FIX: Batching / Pending-write buffer helpers
+        // Batching / Pending-write buffer helpers
         // ==========================================================================
 
         private sealed class PendingWrite
