@@ -210,7 +210,7 @@ namespace SDMXReturnValidationService
             DimDbResult dimDbResult,
             ElementRoutingResolver resolver)
         {
-            var touch = Stopwatch.StartNew();
+            var totalSw = Stopwatch.StartNew();
 
             logger.Debug("[CALC][TypeDim] Starting TypeDim Calculations. Formula Count={Count}", formulas.Count);
 
@@ -322,9 +322,9 @@ namespace SDMXReturnValidationService
                     formulaSw.ElapsedMilliseconds, formula.EXP);
             }
 
-            touch.Stop();
+            totalSw.Stop();
             logger.Information("[TIMER] ExecuteTypeDimCalculations TOTAL elapsed = {ElapsedMs} ms for {Count} formulas",
-                touch.ElapsedMilliseconds, formulas.Count);
+                totalSw.ElapsedMilliseconds, formulas.Count);
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace SDMXReturnValidationService
             DimDbResult dimDbResult,
             ElementRoutingResolver resolver)
         {
-            var perf = Stopwatch.StartNew();
+            var totalSw = Stopwatch.StartNew();
             var valueLookup = BuildNormalLookup(dimDbResult);
 
             foreach (var formula in formulas)
@@ -566,9 +566,9 @@ namespace SDMXReturnValidationService
                 }
             }
 
-            perf.Stop();
+            totalSw.Stop();
             logger.Information("[TIMER] ExecuteNormalCalculations TOTAL elapsed = {ElapsedMs} ms for {Count} formulas",
-                perf.ElapsedMilliseconds, formulas.Count);
+                totalSw.ElapsedMilliseconds, formulas.Count);
         }
 
         private decimal EvaluateCalculationExpression(
