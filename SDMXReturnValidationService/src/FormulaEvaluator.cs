@@ -346,7 +346,7 @@ namespace SDMXReturnValidationService
                 if (_dimDbResult?.TypeDims != null
                     && _dimDbResult.TypeDims.TryGetValue(dimId, out var dict))
                 {
-                    if (dict.TryGetValue(lineItem, out double li)) return (decimal)li;
+                    if (dict.TryGetValue(lineItem, out double lineValue)) return (decimal)lineValue;
 
                     var ci = dict.FirstOrDefault(x =>
                         x.Key.Trim().Equals(lineItem.Trim(), StringComparison.OrdinalIgnoreCase));
@@ -541,13 +541,13 @@ namespace SDMXReturnValidationService
                 {
                     case "ROUND":
                         {
-                            double num = Convert.ToDouble(args.Parameters.Evaluate(0));
+                            double valueToRound = Convert.ToDouble(args.Parameters.Evaluate(0));
                             int digits = args.Parameters.Count > 1 ? Convert.ToInt32(args.Parameters.Evaluate(1)) : 0;
                             // Midpoints round away from zero, so ROUND(2.5) gives 3 and
                             // ROUND(-2.5) gives -3 rather than the even neighbour. Digits default
                             // to 0 and must lie between 0 and 15 for Math.Round. Names other than
                             // ROUND are not handled here.
-                            args.Result = Math.Round(num, digits, MidpointRounding.AwayFromZero);
+                            args.Result = Math.Round(valueToRound, digits, MidpointRounding.AwayFromZero);
                             break;
                         }
                 }
