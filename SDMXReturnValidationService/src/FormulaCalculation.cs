@@ -431,10 +431,9 @@ namespace SDMXReturnValidationService
                     }
                 };
 
-                var raw = expr.Evaluate();
                 // Any evaluation or conversion failure, including an out-of-range result, is
                 // logged below and rethrown, so the formula is skipped and nothing is written.
-                return Convert.ToDecimal(raw);
+                return Convert.ToDecimal(expr.Evaluate());
             }
             catch (Exception ex)
             {
@@ -620,8 +619,7 @@ namespace SDMXReturnValidationService
                     }
                 };
 
-                var raw = ncalcExpr.Evaluate();
-                return Convert.ToDecimal(raw);
+                return Convert.ToDecimal(ncalcExpr.Evaluate());
             }
             catch (Exception ex)
             {

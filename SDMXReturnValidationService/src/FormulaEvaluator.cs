@@ -536,8 +536,7 @@ namespace SDMXReturnValidationService
             // handlers. Cached expressions get it exactly once, when they are first created.
             expression.EvaluateFunction += (name, args) =>
             {
-                var fn = name.ToUpperInvariant();
-                switch (fn)
+                switch (name.ToUpperInvariant())
                 {
                     case "ROUND":
                         {
