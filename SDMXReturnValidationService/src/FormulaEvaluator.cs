@@ -95,7 +95,7 @@ namespace SDMXReturnValidationService
                 {
                     // Once the right-hand side names the same element as the target, per-line
                     // routing is dropped. An aggregate formula then still goes to the
-                    // whole-dimension aggregate path whenever any TypeDims exist. Otherwise it is
+                    // whole-dimension aggregate path. Otherwise it is
                     // evaluated once through EvaluateSingle.
                     shouldEvaluatePerLineItem = false;
                     aggregateArgIsTypeDim = false;
@@ -335,7 +335,7 @@ namespace SDMXReturnValidationService
 
         /// <summary>
         /// Variant of ReplaceAggregatorFunctions that resolves each DMI value for a specific
-        /// line item code rather than using a hard-coded "0.0" placeholder.
+        /// line item code rather than aggregating over the whole dimension.
         /// </summary>
         private string ReplaceAggregatorFunctionsForLineItem(string expr, string lineItem)
         {
@@ -428,8 +428,8 @@ namespace SDMXReturnValidationService
         }
 
         /// <summary>
-        /// Evaluates a TypeDim-heavy formula once per line item while resetting the
-        /// expression parameters between iterations.
+        /// Evaluates a TypeDim-heavy formula once per line item, building a new
+        /// expression from the substituted text for each one.
         /// Non-TypeDim variables are resolved from the most recently loaded DimDbResult.
         /// </summary>
         private bool EvaluateTypeDimPerLineItem(Formula formula, string? dependentErrorType)
@@ -526,7 +526,7 @@ namespace SDMXReturnValidationService
         }
 
         /// <summary>
-        /// Registers a global EvaluateFunction handler that supplies custom implementations
+        /// Registers an EvaluateFunction handler that supplies custom implementations
         /// for NCalc functions. This must be called once per NCalc.Expression instance
         /// before Evaluate() is invoked.
         /// </summary>
