@@ -267,10 +267,10 @@ namespace Validator.ValidationWriter
                         string rowIdentifierCode = string.Empty;
                         string rowIdentifierDisplay = string.Empty;
                         string colIdentifierDisplay = string.Empty;
-                        var foundList = ResolveMasterData(masterDataCache, dimId, result.RawLineItemKey);
-                        if (foundList != null)
+                        var found = ResolveMasterData(masterDataCache, dimId, result.RawLineItemKey);
+                        if (found != null)
                         {
-                            resolvedTableName = foundList.RBRTableName ?? string.Empty;
+                            resolvedTableName = found.RBRTableName ?? string.Empty;
                             // Each table's mapping is fetched once per call. It is needed before
                             // the code branch, because the row label reads CodeColName from it.
                             if (!string.IsNullOrWhiteSpace(resolvedTableName) && !tableDescriptions.ContainsKey(resolvedTableName))
@@ -280,7 +280,7 @@ namespace Validator.ValidationWriter
                             if (isTypeDim && !isSpecialElement)
                             {
                                 // RBRCode may be "0010_Local Currency" — split into code + label
-                                string rbrCodeRaw = foundList.RBRCode ?? string.Empty;
+                                string rbrCodeRaw = found.RBRCode ?? string.Empty;
                                 // The limit of 2 keeps later underscores in the label, and
                                 // RemoveEmptyEntries drops a leading underscore. "0010_Local
                                 // Currency" gives code "0010" and label "Local Currency".
@@ -316,12 +316,12 @@ namespace Validator.ValidationWriter
                                         allRbrCodesByTable[resolvedTableName].Add(rowIdentifierCode);
                                 }
                             }
-                            else if (!string.IsNullOrWhiteSpace(foundList.RBRCode))
+                            else if (!string.IsNullOrWhiteSpace(found.RBRCode))
                             {
                                 // This split has no limit because only the first part is used.
                                 // "0010_A_B" yields "0010", and a code with no underscore yields
                                 // the whole code. RBRCode is known to be non-blank here.
-                                var rbrParts = foundList.RBRCode.Split('_');
+                                var rbrParts = found.RBRCode.Split('_');
                                 rowIdentifierCode = rbrParts[0];
                                 if (!string.IsNullOrWhiteSpace(rowIdentifierCode))
                                 {
@@ -336,15 +336,15 @@ namespace Validator.ValidationWriter
                                 // specialMappings is empty unless the current element is itself
                                 // special. So this branch also needs the current element in
                                 // SpecialElements, besides the element of the master row.
-                                if (specialElements.Any(x => x.Equals(foundList.ElementId, StringComparison.OrdinalIgnoreCase))
-                                    && specialMappings.TryGetValue(foundList.RBRCode, out var specialColName))
+                                if (specialElements.Any(x => x.Equals(found.ElementId, StringComparison.OrdinalIgnoreCase))
+                                    && specialMappings.TryGetValue(found.RBRCode, out var specialColName))
                                 {
                                     colIdentifierDisplay = specialColName;
                                     rowIdentifierDisplay = rowAxisLabel;
                                 }
                                 else
                                 {
-                                    colIdentifierDisplay = foundList.RBRCode.Split('_', 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1) ?? string.Empty;
+                                    colIdentifierDisplay = found.RBRCode.Split('_', 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1) ?? string.Empty;
                                     rowIdentifierDisplay = rowAxisLabel;
                                 }
                             }
