@@ -585,8 +585,8 @@ a { color: #1923a3; cursor: pointer; text-decoration: underline; }
                             // first part is all digits. For "0010_X" with CodeColName "LineNo" it
                             // shows "LineNo = 0010", and for "ABC_X" it stays empty. The column
                             // cell comes from EBR_MAPPING.xml instead of the code label.
-                            string colNameVal = found.RBRCode.Split('_', 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(0) ?? string.Empty;
-                            rowIdentifierDisplay = IsNumeric(colNameVal) ? (string.IsNullOrWhiteSpace(rowCodeColName) ? colNameVal : rowCodeColName + " = " + colNameVal) : string.Empty;
+                            string rowCodePart = found.RBRCode.Split('_', 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(0) ?? string.Empty;
+                            rowIdentifierDisplay = IsNumeric(rowCodePart) ? (string.IsNullOrWhiteSpace(rowCodeColName) ? rowCodePart : rowCodeColName + " = " + rowCodePart) : string.Empty;
                             colIdentifierDisplay = specialColName;
                         }
                         else
@@ -782,8 +782,8 @@ a { color: #1923a3; cursor: pointer; text-decoration: underline; }
                             // Same rule as the regex table: the row cell is filled only for an
                             // all-digit first part, and the column name comes from
                             // EBR_MAPPING.xml.
-                            string colNameVal = found.RBRCode.Split('_', 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(0) ?? string.Empty;
-                            rowIdentifierDisplay = IsNumeric(colNameVal) ? (string.IsNullOrWhiteSpace(rowCodeColNameOF) ? colNameVal : rowCodeColNameOF + " = " + colNameVal) : string.Empty;
+                            string rowCodePart = found.RBRCode.Split('_', 2, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(0) ?? string.Empty;
+                            rowIdentifierDisplay = IsNumeric(rowCodePart) ? (string.IsNullOrWhiteSpace(rowCodeColNameOF) ? rowCodePart : rowCodeColNameOF + " = " + rowCodePart) : string.Empty;
                             colIdentifierDisplay = specialColName;
                         }
                         else
