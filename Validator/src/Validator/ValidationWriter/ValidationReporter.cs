@@ -162,11 +162,11 @@ namespace Validator.ValidationWriter
                     {
                         // Only ErrorType "E" and "W" (ignoring case) are shown. Results with any
                         // other type, or none, appear in neither section.
-                        var errorMessages = formulaResults!.Where(f => f.ErrorType?.Equals("E", StringComparison.OrdinalIgnoreCase) == true).ToList();
-                        if (errorMessages.Any())
+                        var errors = formulaResults!.Where(f => f.ErrorType?.Equals("E", StringComparison.OrdinalIgnoreCase) == true).ToList();
+                        if (errors.Any())
                         {
                             outfs.WriteLine("<h2>" + header("FormulaHeaderError") + "</h2>");
-                            WriteFormulaTableFromList(reportDate, outfs, errorMessages, masterDataCache, isTypeDim, elementId, headerMap, providerId, versionSelected);
+                            WriteFormulaTableFromList(reportDate, outfs, errors, masterDataCache, isTypeDim, elementId, headerMap, providerId, versionSelected);
                         }
                         var warnings = formulaResults!.Where(f => f.ErrorType?.Equals("W", StringComparison.OrdinalIgnoreCase) == true).ToList();
                         if (warnings.Any())
