@@ -60,12 +60,12 @@ namespace SDMXReturnValidationService
             // Codes from 2000 to 5000 inclusive are read from Returns.xml; all others are read
             // from NonXBRLReturns.xml.
             bool isNonXbrl = returnCode < 2000 || returnCode > 5000;
-            string tmpReturnId = GetReturnNameByReturnCode(returnCode.ToString(), isNonXbrl);
+            string returnName = GetReturnNameByReturnCode(returnCode.ToString(), isNonXbrl);
 
             // The timestamp goes down to the second. Two reports for the same return within one
             // second get the same name, and the later one overwrites the earlier.
-            string fileName = $"SdmxFailedValidation_{tmpReturnId}_{DateTime.Now:yyMMddHHmmss}.html";
-            string outFileName = Path.Combine(_htmlFolder ?? "", fileName);
+            string fileName = $"SdmxFailedValidation_{returnName}_{DateTime.Now:yyMMddHHmmss}.html";
+            string outFilePath = Path.Combine(_htmlFolder ?? "", fileName);
 
             string css = @"<style type='text/css'>
                  table {border:1px solid #000; border-collapse:collapse; margin-bottom:20px; width:100%;}
@@ -130,7 +130,7 @@ namespace SDMXReturnValidationService
                     masterDataCache = new DimProducerReturn(_config, logger).GetMasterDataForDimIds(uniqueDimIds.ToList(), pid);
                 }
 
-                using (var outfs = new StreamWriter(outFileName))
+                using (var outfs = new StreamWriter(outFilePath))
                 {
                     outfs.WriteLine("<html><head>");
                     outfs.WriteLine(css);
@@ -173,7 +173,7 @@ namespace SDMXReturnValidationService
                     outfs.WriteLine("</body></html>");
                 }
 
-                Console.WriteLine($"[INFO] HTML report saved to: " + outFileName);
+                Console.WriteLine($"[INFO] HTML report saved to: " + outFilePath);
                 // Only the file name is returned; the file itself lies in _htmlFolder.
                 return fileName;
             }
