@@ -307,9 +307,9 @@ namespace SDMXReturnValidationService
                                     ? meta.RBRCode.Split('_')[0]
                                     : meta.RBRCode;
 
-                                string codeColForThisTable = tableDescCache.TryGetValue(rbrTable, out var specialTuple)
-                                    && !string.IsNullOrWhiteSpace(specialTuple.CodeCol)
-                                        ? specialTuple.CodeCol
+                                string codeColForThisTable = tableDescCache.TryGetValue(rbrTable, out var cachedDesc)
+                                    && !string.IsNullOrWhiteSpace(cachedDesc.CodeCol)
+                                        ? cachedDesc.CodeCol
                                         : "";
 
                                 // With a code column name the row identifier reads as "CODECOL =
