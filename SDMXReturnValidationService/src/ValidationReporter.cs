@@ -285,8 +285,7 @@ namespace SDMXReturnValidationService
                             //Table description fetching (once per TableName)
                             if (!string.IsNullOrWhiteSpace(rbrTable) && !tableDescCache.ContainsKey(rbrTable))
                             {
-                                var (codeCol, desCol) = GetTableDescriptionFromAllReturns(returnCode.ToString(), rbrTable, Rdate);
-                                tableDescCache[rbrTable] = (codeCol, desCol);
+                                tableDescCache[rbrTable] = GetTableDescriptionFromAllReturns(returnCode.ToString(), rbrTable, Rdate);
                             }
 
                             // Example: New return Excel-only behavior
@@ -866,13 +865,11 @@ a {
             var returns = genModel.GetReturns();
 
             // Element ids are compared as strings, and each return code is listed once.
-            var dimIds = returns
+            return returns
                 .Where(r => r.Elements.Any(e => e.Id.ToString() == elementId))
                 .Select(r => r.Id.ToString())
                 .Distinct()
                 .ToList();
-
-            return dimIds;
         }
 
     }
