@@ -112,7 +112,7 @@ namespace SDMXReturnValidationService
                             uniqueDimIds.Add(r.DimId.Trim());
 
 
-                // NEW HEADER LOADER
+                // Load header mapping
                 var headerMap = LoadHeaderMapping();
                 // A key with no configured header is shown as the key itself.
                 string header(string key) => headerMap.ContainsKey(key) ? headerMap[key] : key;
@@ -288,7 +288,7 @@ namespace SDMXReturnValidationService
                                 tableDescCache[rbrTable] = GetTableDescriptionFromAllReturns(returnCode.ToString(), rbrTable, Rdate);
                             }
 
-                            // Example: New return Excel-only behavior
+                            // Excel-only behavior
                             if (isExcel && !string.IsNullOrWhiteSpace(rbrTable))
                             {
                                 // A table can map to several sheets; they are shown joined, for
@@ -586,7 +586,6 @@ a {
             return map;
         }
 
-        // Return Type Change
         public bool GetIsExcelByReturnCode(string returnCode, bool isNonXbrl = false)
         {
             var fileName = isNonXbrl ? "NonXBRLReturns.xml" : "Returns.xml";
@@ -635,7 +634,7 @@ a {
             int tempReturdnCode = int.Parse(returnCode);
             var isNonXbrl = tempReturdnCode < 2000 || tempReturdnCode > 5000;
 
-            // New logic: return-type based for XBRL & non-XBRL
+            // Return-type based for XBRL & non-XBRL
             bool isExcelReturn = GetIsExcelByReturnCode(returnCode, isNonXbrl);
 
             if (!isExcelReturn)
