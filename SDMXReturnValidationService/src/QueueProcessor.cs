@@ -164,7 +164,7 @@ namespace SDMXReturnValidationService
 
                 var returnId = candidate.FormId;
 
-                // 🔹 Check if returnId is already running
+                // Check if returnId is already running
                 if (!dicRunningTasks.ContainsKey(returnId))
                 {
                     logger.Information(

@@ -172,7 +172,6 @@ public class SDMXReturnValidationService : BackgroundService
                 /// Method to pop order id to be process from datatable which has not yet process
                 ClsInstanceLog instanceLog = queueProcessor.GetNextReturn();
 
-                /// Changed run count to check number of running tasks
                 if (instanceLog == null)
                 {
                     _logger.Debug($"queueProcessor.GetNext() returned no instanceLog object.");
